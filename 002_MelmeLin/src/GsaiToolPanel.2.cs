@@ -3,7 +3,6 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Ribbon;
 using Gssoft.Gscad.Runtime;
-using Gssoft.Gsf.CAD;
 using Gssoft.Windows;
 using System;
 using System.Runtime.InteropServices;

@@ -10,7 +10,6 @@ using Gssoft.Gscad.Runtime;
 using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.Ribbon;
 using Gssoft.Windows;
-using GsaiRibbon;
 
 #pragma warning disable SYSLIB1054
 

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 
 namespace MelmeLin {
-    public partial class CalbetoToolPanel : UserControl {
+    public partial class GsaiToolPanel : UserControl {
         /// <summary>
         /// Adds one large ribbon button to si that runs cmd. Any failure is swallowed, so a bad
         /// tool leaves no button and raises no error.
@@ -32,7 +32,7 @@ namespace MelmeLin {
                     // Without a macro, the parameter is the command followed by a space, for
                     // example "LINE ".
                     btn.CommandParameter = macro ?? (cmd + " ");
-                    btn.CommandHandler = new CalbetoRibbonRunner();
+                    btn.CommandHandler = new GsaiRibbonRunner();
                 } catch { }
                 si.Add(btn);
             }

@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 namespace MelmeLin
 {
-    public partial class CalbetoToolPanel : UserControl
+    public partial class GsaiToolPanel : UserControl
     {
         // jedna karta narzędzia.
         Control Karta(Tool t, Color kol, bool fav, int left, int top, int w)
@@ -158,9 +158,9 @@ namespace MelmeLin
             try { Przebuduj(_search != null ? _search.Text : "", true); } catch { }
             // A delayed sync is scheduled only when the runtime was never available; if it already
             // worked, the ribbon is left as it is.
-            if (!BudujWstazkeCALBETO()) {
+            if (!BudujWstazkeGSAI()) {
                 if (!_runtimeOK) {
-                    Log.Wf("wstazka: runtime niedostepny -> fallback CALBETO_SYNC");
+                    Log.Wf("wstazka: runtime niedostepny -> fallback GSAI_SYNC");
                         ZaplanujSyncWstazki();
                 } else {
                     Log.Wf("wstazka: rc chwilowo niedostepny, runtime juz dzialal -> pomijam (bez cuix-fallbacku)");
@@ -181,9 +181,9 @@ namespace MelmeLin
             // Updates every star for this command in place instead of rebuilding the cards.
             try { OdswiezGwiazdki(this, cmd, wFav); } catch { }
             try { BudujRail(); } catch { }
-            if (!BudujWstazkeCALBETO()) {
+            if (!BudujWstazkeGSAI()) {
                 if (!_runtimeOK) {
-                    Log.Wf("wstazka: runtime niedostepny -> fallback CALBETO_SYNC");
+                    Log.Wf("wstazka: runtime niedostepny -> fallback GSAI_SYNC");
                         ZaplanujSyncWstazki();
                 } else {
                     Log.Wf("wstazka: rc chwilowo niedostepny, runtime juz dzialal -> pomijam toggle (bez cuix-fallbacku)");

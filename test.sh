@@ -1,0 +1,32 @@
+#!/usr/bin/env bash
+# Buduje rozwiazanie i uruchamia wszystkie testy: net10.0 przez dotnet test, net48 przez
+# xunit.console pod Mono i Xvfb. Doinstalowuje brakujace pakiety Debiana.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+brak=""
+for p in mono-complete libgdiplus xvfb xauth gcc python3.11-dev openssl; do
+    dpkg -s "$p" >/dev/null 2>&1 || brak="$brak $p"
+done
+if [ -n "$brak" ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $brak >/dev/null
+fi
+
+dotnet build Pluginy.sln -c Release -nologo -v q
+
+wynik=0
+# net10.0
+for p in tests/ZenroRex.Tests; do
+    dotnet test "$p" -c Release --no-build -nologo || wynik=1
+done
+
+# net48 pod Mono
+PAKIETY=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+RUNNER="$PAKIETY/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+NET48_TESTY=""
+for dll in $NET48_TESTY; do
+    [ -f "$dll" ] || { echo "brak zestawu testow: $dll"; wynik=1; continue; }
+    xvfb-run -a mono "$RUNNER" "$dll" -noshadow || wynik=1
+done
+exit $wynik
