@@ -126,12 +126,10 @@ namespace Gssoft.Gscad.EditorInput
 
     public class SelectionAddedEventArgs : EventArgs
     {
-        private readonly List<ObjectId> _zostaja;
-        internal SelectionAddedEventArgs(ObjectId[] ids) { AddedObjects = new SelectionSet(ids); _zostaja = new List<ObjectId>(ids); }
+        internal SelectionAddedEventArgs(ObjectId[] ids) { AddedObjects = new SelectionSet(ids); }
         public SelectionSet AddedObjects { get; }
-        internal ObjectId[] Zostaja => _zostaja.FindAll(id => !id.IsNull).ToArray();
-        /// <summary>Drops the added object at this index from the selection.</summary>
-        public void Remove(int index) => _zostaja[index] = ObjectId.Null;
+        /// <summary>Drops the added object at this index from the selection; later ones move down.</summary>
+        public void Remove(int index) => AddedObjects.Ids.RemoveAt(index);
     }
 
     public delegate void SelectionAddedEventHandler(object sender, SelectionAddedEventArgs e);
@@ -148,7 +146,7 @@ namespace Gssoft.Gscad.EditorInput
         {
             var a = new SelectionAddedEventArgs(ids);
             SelectionAdded?.Invoke(this, a);
-            return a.Zostaja;
+            return a.AddedObjects.GetObjectIds();
         }
     }
 }

@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Host example for ZenroRex (stubs/ZenroRexHost): builds, then runs the given command file,
+# the example stubs/ZenroRexHost/przyklad.txt by default, or "-" for commands typed on stdin.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build stubs/ZenroRexHost -c Release -nologo -v q >/dev/null
+dotnet build 003_ZenroRex -c Release -nologo -v q >/dev/null
+dotnet stubs/ZenroRexHost/bin/Release/net10.0/ZenroRexHost.dll 003_ZenroRex/bin/Release/net10.0/ZenroRex.dll "${1:-stubs/ZenroRexHost/przyklad.txt}"
