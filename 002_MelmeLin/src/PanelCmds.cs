@@ -110,6 +110,7 @@ namespace MelmeLin
                 // dokowanie tylko po prawej stronie
                 Try("DockEnabled", () => _ps.DockEnabled = DockSides.Right);
                 _panel = new GsaiToolPanel();
+                Try("wstazka", () => _panel.BudujWstazkeGSAI());
                 _ps.Add("Ai Powertools", _panel);
                 Try("DokTrigger", () => _ps.PaletteSetTitleBarLocationChange += OnDokTrigger);
             }

@@ -88,6 +88,12 @@ namespace Gssoft.Gscad.ApplicationServices
         }
     }
 
+    /// <summary>The same application under its short name.</summary>
+    public static class Application
+    {
+        public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
+    }
+
     namespace Core
     {
         public static class Application
