@@ -21,12 +21,13 @@ for p in tests/ZenroRex.Tests; do
     dotnet test "$p" -c Release --no-build -nologo || wynik=1
 done
 
-# net48 pod Mono
+# net48 pod Mono: tymczasowy HOME (rejestr Mono, LocalApplicationData) i katalog roboczy na logi
 PAKIETY=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 RUNNER="$PAKIETY/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-NET48_TESTY=""
-for dll in $NET48_TESTY; do
+for dll in "$PWD/tests/Wtyczki.Tests/bin/Release/net48/Wtyczki.Tests.dll"; do
     [ -f "$dll" ] || { echo "brak zestawu testow: $dll"; wynik=1; continue; }
-    xvfb-run -a mono "$RUNNER" "$dll" -noshadow || wynik=1
+    TMP=$(mktemp -d)
+    (cd "$TMP" && HOME="$TMP" XDG_DATA_HOME="$TMP/dane" XDG_CONFIG_HOME="$TMP/config" \
+        xvfb-run -a -s "-screen 0 1600x1000x24" mono "$RUNNER" "$dll" -noshadow -noappdomain) || wynik=1
 done
 exit $wynik

@@ -12,6 +12,7 @@ using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Ribbon;
 using Gssoft.Gscad.Runtime;
 using Gssoft.Windows;
+using Microsoft.Win32;
 using App = Gssoft.Gscad.ApplicationServices.Core.Application;
 
 namespace GscadHost
@@ -98,6 +99,17 @@ namespace GscadHost
             _aplikacje.Clear();
         }
 
+        /// <summary>The profile's recent files, newest first, as the CAD program keeps them.</summary>
+        static void Ostatnie(string plik)
+        {
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(ROOT + @"\Profiles\" + App.GetSystemVariable("CPROFILE") + @"\Recent File List"))
+            {
+                var l = new List<string> { plik };
+                for (int i = 1; i <= 9; i++) if (k.GetValue("File" + i) is string v && v != plik) l.Add(v);
+                for (int i = 0; i < l.Count && i < 9; i++) k.SetValue("File" + (i + 1), l[i]);
+            }
+        }
+
         public static void Wyslij(string tekst) { lock (_kolejka) _kolejka.Enqueue(tekst); }
 
         /// <summary>Idle: the queued text runs, then Application.Idle is raised.</summary>
@@ -146,7 +158,7 @@ namespace GscadHost
                 switch (nazwa)
                 {
                     case "OPEN":
-                        if (++i < tok.Count) { App.DocumentManager.Open(tok[i]); Pisz("Otwarto " + tok[i]); }
+                        if (++i < tok.Count) { App.DocumentManager.Open(tok[i]); Pisz("Otwarto " + tok[i]); Ostatnie(tok[i]); }
                         continue;
                     case "FILEDIA":
                     case "CMDECHO":

@@ -21,6 +21,7 @@ namespace Gssoft.Gscad.Windows
         private DockSides _dock = DockSides.None;
         private bool _zwinieta;
         private Size _przedZwinieciem;
+        private Rectangle _plywajace;   // polozenie i rozmiar przed zadokowaniem
 
         public PaletteSet(string name, Guid toolId)
         {
@@ -73,6 +74,8 @@ namespace Gssoft.Gscad.Windows
             {
                 // Strona spoza DockEnabled nie jest przyjmowana.
                 if (value != DockSides.None && (DockEnabled & value) == 0) return;
+                if (_dock == DockSides.None && value != DockSides.None) _plywajace = _okno.Bounds;
+                else if (_dock != DockSides.None && value == DockSides.None && !_plywajace.IsEmpty) _okno.Bounds = _plywajace;
                 _dock = value;
                 if (value == DockSides.Right) RecalculateDockSiteLayout();
                 PaletteSetTitleBarLocationChange?.Invoke(this, EventArgs.Empty);
