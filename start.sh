@@ -5,12 +5,18 @@ set -euo pipefail
 cd "$(dirname "$0")"
 BIN=Release
 dotnet build Pluginy.sln -c $BIN -nologo -v q >/dev/null
+stubs/natywne/buduj.sh
 # logi wtyczek: na Linuksie katalog o doslownej nazwie w katalogu roboczym
 mkdir -p 'C:\Users\Public\gs-ai'
 # --przyklad: dane przykladowe (narzedzia, banery, changelog, profil .gws) zamiast danych uzytkownika
 if [ "${1:-}" = "--przyklad" ]; then
     P="$PWD/stubs/GscadHost/przyklad"
     export XDG_DATA_HOME="$P/dane" GSCAD_ROAMABLEROOTPREFIX="$P/roaming" GSCAD_CPROFILE=Przyklad
+    # skrypty startowe profilu Przyklad (rejestr Mono: jeden values.xml na klucz)
+    K="$HOME/.mono/registry/CurrentUser/software/gstarsoft/gstarcad/r27/zastepstwo/profiles/przyklad/dialogs/appload/startup"
+    mkdir -p "$K"
+    printf '<values>\n<value name="1Startup"\ntype="string">%s</value>\n<value name="2Startup"\ntype="string">%s</value>\n</values>\n' \
+        "$P/skrypty/GSAI_LOADER.py" "$P/skrypty/narzedzia.py" > "$K/values.xml"
 fi
 exec mono stubs/GscadHost/bin/$BIN/net48/GscadHost.exe \
     001_GsaiStart/bin/$BIN/net48/GsaiStart.dll 002_MelmeLin/bin/$BIN/net48/MelmeLin.dll

@@ -14,6 +14,7 @@ if [ -n "$brak" ]; then
 fi
 
 dotnet build Pluginy.sln -c Release -nologo -v q
+stubs/natywne/buduj.sh
 
 wynik=0
 # net10.0

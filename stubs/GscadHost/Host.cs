@@ -59,12 +59,15 @@ namespace GscadHost
             rc.ActiveTab = rc.Tabs[0];
             App.DocumentManager.Open("Rysunek1.dwg");
             // Modul Pythona programu CAD: pyloader.grx obok programu, jesli jest.
-            string grx = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pyloader.grx");
-            if (File.Exists(grx))
-            {
-                try { Pisz(LoadLibraryExW(grx, IntPtr.Zero, 0) != IntPtr.Zero ? "Wczytano pyloader.grx" : "Nie wczytano pyloader.grx (blad " + Marshal.GetLastWin32Error() + ")"); }
-                catch (Exception e) { Pisz("Nie wczytano pyloader.grx: " + e.Message); }
-            }
+            string grx = Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "pyloader.grx");
+            if (File.Exists(grx)) WczytajPyloader(grx);
+        }
+
+        /// <summary>Loads the Python module through kernel32, as the CAD program does at start.</summary>
+        public static void WczytajPyloader(string grx)
+        {
+            try { Pisz(LoadLibraryExW(grx, IntPtr.Zero, 0) != IntPtr.Zero ? "Wczytano pyloader.grx" : "Nie wczytano pyloader.grx (blad " + Marshal.GetLastWin32Error() + ")"); }
+            catch (Exception e) { Pisz("Nie wczytano pyloader.grx: " + e.Message); }
         }
 
         /// <summary>NETLOAD: the assembly's IExtensionApplication is initialised and its commands registered.</summary>

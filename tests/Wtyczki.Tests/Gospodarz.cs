@@ -91,7 +91,9 @@ namespace Wtyczki.Tests
 
         public static string Log(string plik)
         {
+            // MelmeLin laczy sciezke (katalog o doslownej nazwie), GsaiStart pisze plik o doslownej nazwie
             string p = Path.Combine(LOGI, plik);
+            if (!File.Exists(p)) p = LOGI + "\\" + plik;
             if (!File.Exists(p)) return "";
             using (var s = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (var r = new StreamReader(s)) return r.ReadToEnd();

@@ -1,0 +1,2 @@
+# Przyklad: drugi skrypt startowy profilu.
+print("narzedzia.py: wczytano")
