@@ -18,5 +18,11 @@ if [ "${1:-}" = "--przyklad" ]; then
     printf '<values>\n<value name="1Startup"\ntype="string">%s</value>\n<value name="2Startup"\ntype="string">%s</value>\n</values>\n' \
         "$P/skrypty/GSAI_LOADER.py" "$P/skrypty/narzedzia.py" > "$K/values.xml"
 fi
-exec mono stubs/GscadHost/bin/$BIN/net48/GscadHost.exe \
+# serwer aktualizacji i uwag w zastepstwie (aktualizacje.example -> 127.0.0.1); dane: stubs/Aktualizacje/dane/www
+if [ "${1:-}" = "--przyklad" ] && [ ! -f stubs/Aktualizacje/dane/www/version.json ]; then
+    mkdir -p stubs/Aktualizacje/dane/www && echo '{ "epoka": 101 }' > stubs/Aktualizacje/dane/www/version.json
+fi
+stubs/Aktualizacje/serwer.sh start
+trap 'stubs/Aktualizacje/serwer.sh stop' EXIT
+mono stubs/GscadHost/bin/$BIN/net48/GscadHost.exe \
     001_GsaiStart/bin/$BIN/net48/GsaiStart.dll 002_MelmeLin/bin/$BIN/net48/MelmeLin.dll

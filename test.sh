@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 brak=""
-for p in mono-complete libgdiplus xvfb xauth gcc python3.11-dev openssl; do
+for p in mono-complete libgdiplus xvfb xauth gcc python3.11-dev openssl curl; do
     dpkg -s "$p" >/dev/null 2>&1 || brak="$brak $p"
 done
 if [ -n "$brak" ]; then
@@ -28,7 +28,11 @@ RUNNER="$PAKIETY/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 for dll in "$PWD/tests/Wtyczki.Tests/bin/Release/net48/Wtyczki.Tests.dll"; do
     [ -f "$dll" ] || { echo "brak zestawu testow: $dll"; wynik=1; continue; }
     TMP=$(mktemp -d)
-    (cd "$TMP" && HOME="$TMP" XDG_DATA_HOME="$TMP/dane" XDG_CONFIG_HOME="$TMP/config" \
+    SERWER="$PWD/stubs/Aktualizacje/serwer.sh"
+    # serwer aktualizacji w zastepstwie; CA zaufane dla Mono w tymczasowym HOME
+    HOME="$TMP" stubs/Aktualizacje/serwer.sh start
+    (cd "$TMP" && HOME="$TMP" XDG_DATA_HOME="$TMP/dane" GSAI_SERWER="$SERWER" \
         xvfb-run -a -s "-screen 0 1600x1000x24" mono "$RUNNER" "$dll" -noshadow -noappdomain) || wynik=1
+    HOME="$TMP" stubs/Aktualizacje/serwer.sh stop
 done
 exit $wynik

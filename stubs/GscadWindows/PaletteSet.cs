@@ -39,7 +39,7 @@ namespace Gssoft.Gscad.Windows
             menu.Items.Add("Dokuj po prawej", null, (s, e) => Dock = DockSides.Right);
             menu.Items.Add("Pływające", null, (s, e) => Dock = DockSides.None);
             menu.Items.Add("Auto-ukrywanie", null, (s, e) => { AutoRollUp = !AutoRollUp; RolledUp = AutoRollUp; });
-            var przycisk = new Button { Text = "≡", Dock = DockStyle.Left, Width = 24, FlatStyle = FlatStyle.Flat };
+            var przycisk = new Button { Text = "...", Dock = DockStyle.Left, Width = 28, FlatStyle = FlatStyle.Flat };
             przycisk.Click += (s, e) => menu.Show(przycisk, new Point(0, przycisk.Height));
             _tytul.Controls.Add(new Label { Text = name, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft });
             _tytul.Controls.Add(przycisk);
