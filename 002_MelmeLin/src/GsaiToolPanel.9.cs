@@ -125,6 +125,8 @@ namespace MelmeLin
                     Resize += (s, e) => { _resizeDeb.Stop(); _resizeDeb.Start(); };
                 }
                 ResumeLayout(true);
+                _lastW = -1;
+                PrzebudujZewn();   // rail wg biezacego doku i szerokosci
                 UpdTooltip();
                 OdswiezOstatnie();
             }

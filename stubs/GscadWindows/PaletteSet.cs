@@ -32,6 +32,8 @@ namespace Gssoft.Gscad.Windows
                 StartPosition = FormStartPosition.Manual, Size = new Size(300, 400),
             };
             foreach (Form f in Application.OpenForms) { if (!(f.Tag is PaletteSet)) { _okno.Owner = f; break; } }
+            // nowa paleta przy prawej krawedzi okna glownego, pod wstazka
+            if (_okno.Owner != null) _okno.Location = new Point(Math.Max(0, _okno.Owner.Right - 940), _okno.Owner.Top + 90);
             _okno.Tag = this;
             _okno.FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; _okno.Hide(); } };
             _tytul = new Panel { Dock = DockStyle.Top, Height = 20 };
