@@ -99,6 +99,14 @@ namespace Wtyczki.Tests
             using (var r = new StreamReader(s)) return r.ReadToEnd();
         }
 
+        /// <summary>A panel made as PanelCmds makes it, with its window handle as on the palette; its timers stopped when done.</summary>
+        public static void NowyPanel(Action<MelmeLin.GsaiToolPanel> test)
+        {
+            var p = W(() => { var n = new MelmeLin.GsaiToolPanel { Width = 900, Height = 800 }; n.CreateControl(); var h = n.Handle; return n; });
+            try { test(p); }
+            finally { W(() => { Wywolaj(p, "TimeryWstrzymaj"); p.Dispose(); }); }
+        }
+
         public static bool WHistorii(string linia) => W(() => Host.Historia.Contains(linia));
 
         public static IEnumerable<Control> Wszystkie(Control c)

@@ -52,20 +52,13 @@ namespace Wtyczki.Tests
         static object Rejestr(string nazwa) { using (var k = Registry.CurrentUser.OpenSubKey(KLUCZ)) return k?.GetValue(nazwa); }
         static void Rejestr(string nazwa, object v) { using (var k = Registry.CurrentUser.CreateSubKey(KLUCZ)) { if (v == null) k.DeleteValue(nazwa, false); else k.SetValue(nazwa, v); } }
 
-        /// <summary>A panel made as PanelCmds makes it, on the host's UI thread; its timers stopped when done.</summary>
-        static void NowyPanel(Action<GsaiToolPanel> test)
-        {
-            GsaiToolPanel p = W(() => new GsaiToolPanel { Width = 900, Height = 800 });
-            try { test(p); }
-            finally { W(() => { Wywolaj(p, "TimeryWstrzymaj"); p.Dispose(); }); }
-        }
-
         [Fact]
         public void Autoload_shows_panel_restarts_log_and_the_start_box_turns_it_off()
         {
             Assert.Contains("poprzednia sesja", File.ReadAllText(Path.Combine(LOGI, "melmelin.1.txt")));
             CheckBox start = Znajdz<CheckBox>(Panel, c => c.Text == "Pokazuj przy starcie");
             Assert.True(W(() => start.Checked));
+            Assert.Equal(new Size(908, 858), W(() => Paleta.Size));
             W(() => start.Checked = false);
             Assert.Equal(0, Rejestr("ShowStartup"));
             W(() => Okno("Ai Powertools").Hide());

@@ -30,14 +30,6 @@ namespace Wtyczki.Tests
         static string Lampka(GsaiToolPanel p) => W(() => ((Label)Pole(p, "_ledTxt")).Text);
         static string Pasek(GsaiToolPanel p) => W(() => ((Label)Pole(p, "_updTxt")).Text);
 
-        static void Panel(Action<GsaiToolPanel> test)
-        {
-            // z uchwytem okna, jak na palecie: wynik sprawdzenia wraca przez BeginInvoke
-            GsaiToolPanel p = W(() => { var n = new GsaiToolPanel(); n.CreateControl(); var h = n.Handle; return n; });
-            try { test(p); }
-            finally { W(() => { Wywolaj(p, "TimeryWstrzymaj"); p.Dispose(); }); }
-        }
-
         static (bool ok, string blad) Wyslij(GsaiToolPanel p, string tresc, List<string> zrzuty)
         {
             (bool, string) wynik = (false, null);
@@ -52,7 +44,7 @@ namespace Wtyczki.Tests
             using (var k = Registry.CurrentUser.CreateSubKey(@"Software\quarorex\GSAI")) k.SetValue("Channel", "test");
             try
             {
-                Panel(p =>
+                NowyPanel(p =>
                 {
                     CzekajPrawda(() => Lampka(p) == "Aktualizacja (1)");
                     Assert.StartsWith("Dostępna aktualizacja — kliknij", Pasek(p));
@@ -68,7 +60,7 @@ namespace Wtyczki.Tests
         [Fact]
         public void Same_epoch_is_green_and_a_server_that_does_not_answer_is_grey()
         {
-            Panel(p =>
+            NowyPanel(p =>
             {
                 CzekajPrawda(() => Lampka(p) == "Aktualne");
                 Skrypt("stop");
@@ -107,7 +99,7 @@ namespace Wtyczki.Tests
         public void Report_with_too_many_screenshots_is_refused_with_the_servers_reason()
         {
             var zrzuty = Enumerable.Range(0, 4).Select(i => { string f = Path.GetTempFileName(); File.WriteAllBytes(f, new byte[] { 137, 80, 78, 71 }); return f; }).ToList();
-            Panel(p => Assert.Equal((false, "Odrzucono: najwyżej 3 zrzuty"), Wyslij(p, "", zrzuty)));
+            NowyPanel(p => Assert.Equal((false, "Odrzucono: najwyżej 3 zrzuty"), Wyslij(p, "", zrzuty)));
         }
     }
 }
