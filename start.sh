@@ -22,7 +22,7 @@ fi
 if [ "${1:-}" = "--przyklad" ] && [ ! -f stubs/Aktualizacje/dane/www/version.json ]; then
     mkdir -p stubs/Aktualizacje/dane/www && echo '{ "epoka": 101 }' > stubs/Aktualizacje/dane/www/version.json
 fi
-stubs/Aktualizacje/serwer.sh start
+stubs/Aktualizacje/serwer.sh start || echo "serwer aktualizacji nie wystartowal (root: /etc/hosts, port 443) - lampka bedzie Offline"
 trap 'stubs/Aktualizacje/serwer.sh stop' EXIT
 mono stubs/GscadHost/bin/$BIN/net48/GscadHost.exe \
     001_GsaiStart/bin/$BIN/net48/GsaiStart.dll 002_MelmeLin/bin/$BIN/net48/MelmeLin.dll

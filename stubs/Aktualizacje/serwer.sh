@@ -25,7 +25,8 @@ if [ ! -f "$C/serwer.pem" ]; then
         -days 3650 -extfile "$C/ext.cnf" -out "$C/serwer.pem" 2>/dev/null
 fi
 cert-sync --user "$C/ca.pem" >/dev/null
-grep -q "aktualizacje.example" /etc/hosts || echo "127.0.0.1 aktualizacje.example" >> /etc/hosts
+grep -q "aktualizacje.example" /etc/hosts || echo "127.0.0.1 aktualizacje.example" >> /etc/hosts \
+    || { echo "serwer.sh: /etc/hosts wymaga roota" >&2; exit 1; }
 [ -f bin/Release/net10.0/Aktualizacje.dll ] || dotnet build -c Release -nologo -v q >/dev/null
 [ -f "$D/serwer.pid" ] && kill "$(cat "$D/serwer.pid")" 2>/dev/null || true
 nohup dotnet bin/Release/net10.0/Aktualizacje.dll "$D/www" "$C/serwer.pem" "$C/serwer.key" > "$D/serwer.log" 2>&1 &

@@ -50,12 +50,12 @@ namespace Wtyczki.Tests
             return p;
         }
 
-        static void Startup(params string[] nazwyIWartosci)
+        static void Startup(params string[] nazwyIWartosci) => W(() =>
         {
             Registry.CurrentUser.DeleteSubKeyTree(Klucz, false);
             using (var k = Registry.CurrentUser.CreateSubKey(Klucz))
                 for (int i = 0; i < nazwyIWartosci.Length; i += 2) k.SetValue(nazwyIWartosci[i], nazwyIWartosci[i + 1]);
-        }
+        });
 
         // tick procesu (os.environ Pythona to kopia z chwili startu interpretera)
         const string TICK = "import ctypes\ng = ctypes.CDLL(None).getenv\ng.restype = ctypes.c_char_p\nos.environ['GSAI_LOADER_TICK'] = str(int(g(b'GSAI_LOADER_TICK') or 0) + 1)";
@@ -149,7 +149,7 @@ namespace Wtyczki.Tests
             W(() => App.SetSystemVariable("CPROFILE", "BezStartupu"));
             try
             {
-                Registry.CurrentUser.DeleteSubKeyTree(Klucz, false);
+                W(() => Registry.CurrentUser.DeleteSubKeyTree(Klucz, false));
                 W(() => Host.Wyslij("OPEN \"" + Path.Combine(Kat, "Drugi.dwg") + "\""));
                 Czekaj("brak klucza Startup");
                 Thread.Sleep(1500);

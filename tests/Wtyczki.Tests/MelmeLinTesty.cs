@@ -49,8 +49,9 @@ namespace Wtyczki.Tests
         }
 
         static void Szukaj(GsaiToolPanel p, string q) => W(() => Wszystkie(p).OfType<TextBox>().First().Text = q);
-        static object Rejestr(string nazwa) { using (var k = Registry.CurrentUser.OpenSubKey(KLUCZ)) return k?.GetValue(nazwa); }
-        static void Rejestr(string nazwa, object v) { using (var k = Registry.CurrentUser.CreateSubKey(KLUCZ)) { if (v == null) k.DeleteValue(nazwa, false); else k.SetValue(nazwa, v); } }
+        // Rejestr Mono nie jest bezpieczny watkowo: zapis i odczyt na watku UI, jak w programie.
+        static object Rejestr(string nazwa) => W(() => { using (var k = Registry.CurrentUser.OpenSubKey(KLUCZ)) return k?.GetValue(nazwa); });
+        static void Rejestr(string nazwa, object v) => W(() => { using (var k = Registry.CurrentUser.CreateSubKey(KLUCZ)) { if (v == null) k.DeleteValue(nazwa, false); else k.SetValue(nazwa, v); } });
 
         [Fact]
         public void Autoload_shows_panel_restarts_log_and_the_start_box_turns_it_off()
@@ -225,8 +226,11 @@ namespace Wtyczki.Tests
             string jest = Path.Combine(Skrypty, "jest.dwg");
             File.WriteAllText(jest, "");
             string klucz = GscadHost.Host.ROOT + @"\Profiles\" + App.GetSystemVariable("CPROFILE") + @"\Recent File List";
-            Registry.CurrentUser.DeleteSubKeyTree(klucz, false);
-            using (var k = Registry.CurrentUser.CreateSubKey(klucz)) { k.SetValue("File1", jest); k.SetValue("File2", "/nie/ma/brak.dwg"); }
+            W(() =>
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(klucz, false);
+                using (var k = Registry.CurrentUser.CreateSubKey(klucz)) { k.SetValue("File1", jest); k.SetValue("File2", "/nie/ma/brak.dwg"); }
+            });
             NowyPanel(p =>
             {
                 var host = (Control)Pole(p, "_recentHost");
@@ -342,8 +346,8 @@ namespace Wtyczki.Tests
         {
             var reg = P.Assembly.GetType("MelmeLin.Reg");
             Rejestr("Favorites", " a, ,b,a,");
-            Assert.Equal(new[] { "a", "b", "a" }, (List<string>)Wywolaj(reg, "Favorites"));
-            Wywolaj(reg, "SetFavorites", new List<string> { "a", "B", "", null, "a", "b" });
+            Assert.Equal(new[] { "a", "b", "a" }, W(() => (List<string>)Wywolaj(reg, "Favorites")));
+            W(() => Wywolaj(reg, "SetFavorites", new List<string> { "a", "B", "", null, "a", "b" }));
             Assert.Equal("a,B,b", Rejestr("Favorites"));
             Rejestr("Favorites", null);
         }
@@ -356,14 +360,14 @@ namespace Wtyczki.Tests
             try
             {
                 Rejestr("Theme", "  DARK ");
-                Assert.Equal("dark", Wywolaj(reg, "Theme"));
+                Assert.Equal("dark", W(() => Wywolaj(reg, "Theme")));
                 Rejestr("Theme", "niebieski");
-                using (var k = Registry.CurrentUser.CreateSubKey(SYS)) k.SetValue("AppsUseLightTheme", 0, RegistryValueKind.DWord);
-                Assert.Equal("dark", Wywolaj(reg, "Theme"));
-                using (var k = Registry.CurrentUser.CreateSubKey(SYS)) k.SetValue("AppsUseLightTheme", "0");
-                Assert.Equal("light", Wywolaj(reg, "Theme"));
+                W(() => { using (var k = Registry.CurrentUser.CreateSubKey(SYS)) k.SetValue("AppsUseLightTheme", 0, RegistryValueKind.DWord); });
+                Assert.Equal("dark", W(() => Wywolaj(reg, "Theme")));
+                W(() => { using (var k = Registry.CurrentUser.CreateSubKey(SYS)) k.SetValue("AppsUseLightTheme", "0"); });
+                Assert.Equal("light", W(() => Wywolaj(reg, "Theme")));
             }
-            finally { Rejestr("Theme", null); Registry.CurrentUser.DeleteSubKeyTree(SYS, false); }
+            finally { Rejestr("Theme", null); W(() => Registry.CurrentUser.DeleteSubKeyTree(SYS, false)); }
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace Wtyczki.Tests
         public void Newer_epoch_on_the_test_channel_gives_yellow_light_and_the_bar_downloads()
         {
             File.WriteAllText(Path.Combine(Www, "test", "version.json"), "{ \"epoka\": 300 }");
-            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\quarorex\GSAI")) k.SetValue("Channel", "test");
+            W(() => { using (var k = Registry.CurrentUser.CreateSubKey(@"Software\quarorex\GSAI")) k.SetValue("Channel", "test"); });
             try
             {
                 NowyPanel(p =>
@@ -54,7 +54,7 @@ namespace Wtyczki.Tests
                     CzekajPrawda(() => GscadHost.Host.Historia.Contains("Nieznane polecenie: GSAI_UPDATE_TLO"));
                 });
             }
-            finally { using (var k = Registry.CurrentUser.CreateSubKey(@"Software\quarorex\GSAI")) k.DeleteValue("Channel", false); }
+            finally { W(() => { using (var k = Registry.CurrentUser.CreateSubKey(@"Software\quarorex\GSAI")) k.DeleteValue("Channel", false); }); }
         }
 
         [Fact]
