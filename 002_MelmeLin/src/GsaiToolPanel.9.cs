@@ -184,7 +184,7 @@ namespace MelmeLin
                         List<Tool> wKat = _tools.FindAll(t => t.KatId == id);
                         if (wKat.Count == 0) continue;
                         cos = true;
-                        Color kol = i < KAT_KOL.Length ? KAT_KOL[i] : _m.Blue;
+                        Color kol = KolorKategorii(id);
                         string nazwa = KROTKA.ContainsKey(id) ? KROTKA[id] : (wKat[0].Kategoria.Length > 0 ? wKat[0].Kategoria : id);
                         bool otwarta = nazwa == _branza;
                         y = Naglowek(nazwa, wKat.Count, kol, otwarta, x, y, w);
@@ -214,10 +214,11 @@ namespace MelmeLin
             return y;
         }
 
-        static Color KolorKategorii(string katId)
+        // kolor kategorii z KAT_KOL, spoza KAT_ORDER niebieski motywu
+        Color KolorKategorii(string katId)
         {
             int i = Array.IndexOf(KAT_ORDER, katId);
-            return i >= 0 ? KAT_KOL[i] : KAT_KOL[KAT_KOL.Length - 2];
+            return i >= 0 ? KAT_KOL[i] : _m.Blue;
         }
 
         // Naglowek kategorii harmonijki; klik otwiera te kategorie.

@@ -99,6 +99,13 @@ namespace Wtyczki.Tests
             using (var r = new StreamReader(s)) return r.ReadToEnd();
         }
 
+        /// <summary>A user's click: a link's LinkClicked, any other control's Click.</summary>
+        public static void Klik(Control c)
+        {
+            if (c is LinkLabel l) typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(l, new object[] { new LinkLabelLinkClickedEventArgs(l.Links[0]) });
+            else typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
         /// <summary>A panel made as PanelCmds makes it, with its window handle as on the palette; its timers stopped when done.</summary>
         public static void NowyPanel(Action<MelmeLin.GsaiToolPanel> test)
         {

@@ -34,12 +34,6 @@ namespace Wtyczki.Tests
         static T Znajdz<T>(Control c, Func<T, bool> f) where T : Control => W(() => Wszystkie(c).OfType<T>().FirstOrDefault(f));
         static string[] Teksty(Control c) => W(() => Wszystkie(c).Select(k => k.Text).ToArray());
 
-        static void Klik(Control c)
-        {
-            if (c is LinkLabel l) typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(l, new object[] { new LinkLabelLinkClickedEventArgs(l.Links[0]) });
-            else typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
-        }
-
         /// <summary>Closes a dialog and disposes it on the UI thread (Mono would otherwise lay it out in its finalizer).</summary>
         static void Zamknij(Form f)
         {

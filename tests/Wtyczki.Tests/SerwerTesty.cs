@@ -48,8 +48,7 @@ namespace Wtyczki.Tests
                 {
                     CzekajPrawda(() => Lampka(p) == "Aktualizacja (1)");
                     Assert.StartsWith("Dostępna aktualizacja — kliknij", Pasek(p));
-                    W(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                        .Invoke(Pole(p, "_updTxt"), new object[] { EventArgs.Empty }));
+                    W(() => Klik((Control)Pole(p, "_updTxt")));
                     Assert.StartsWith("Pobieranie aktualizacji trwa w tle", Pasek(p));
                     CzekajPrawda(() => GscadHost.Host.Historia.Contains("Nieznane polecenie: GSAI_UPDATE_TLO"));
                 });
@@ -82,8 +81,7 @@ namespace Wtyczki.Tests
             CzekajPrawda(() => Okno("Ai Powertools") != null);
             var panel = W(() => Wszystkie(Okno("Ai Powertools")).OfType<GsaiToolPanel>().First());
             var link = W(() => Wszystkie(panel).OfType<LinkLabel>().First(l => l.Text == "Zgłoś uwagi"));
-            W(() => panel.BeginInvoke(new Action(() => typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }))));
+            W(() => panel.BeginInvoke(new Action(() => Klik(link))));
             CzekajPrawda(() => Okno("Zgłoś uwagi") != null);
             Form dlg = Okno("Zgłoś uwagi");
             W(() => Wszystkie(dlg).OfType<TextBox>().First(t => t.Multiline).Text = tresc);
