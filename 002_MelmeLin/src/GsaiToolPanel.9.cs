@@ -73,8 +73,9 @@ namespace MelmeLin
                 // pasek aktualizacji (schowany: wysokosc wiersza 1)
                 _updbar = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, Visible = false, Cursor = Cursors.Hand };
                 _updTxt = new Label { Dock = DockStyle.Fill, ForeColor = Color.White, Font = new Font("Segoe UI", 9f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(D(12), 0, 0, 0) };
-                _updTxt.Click += (s, e) => PobierzWTle();
-                _updbar.Click += (s, e) => PobierzWTle();
+                EventHandler klikLampki = (s, e) => { if (_ledStan == "zolty") PobierzWTle(); };
+                _updTxt.Click += klikLampki;
+                _updbar.Click += klikLampki;
                 _updbar.Controls.Add(_updTxt);
                 _tl.Controls.Add(_updbar, 0, R_UPD);
 
@@ -100,7 +101,6 @@ namespace MelmeLin
                         e.Graphics.FillEllipse(br, 0, 0, _led.Width - 1, _led.Height - 1);
                 };
                 _ledTxt = new Label { AutoSize = true, Margin = new Padding(0, D(3), D(10), 0), Cursor = Cursors.Hand };
-                EventHandler klikLampki = (s, e) => { if (_ledStan == "zolty") PobierzWTle(); };
                 _led.Click += klikLampki;
                 _ledTxt.Click += klikLampki;
                 _verLbl = new Label { AutoSize = true, ForeColor = _m.Muted, Margin = new Padding(0, D(3), D(10), 0), Text = "wersja " + (_release.Length > 0 ? _release : "?") };

@@ -209,6 +209,14 @@ namespace Wtyczki.Tests
                 {
                     CzekajPrawda(() => ((Label)Pole(p, "_ledTxt")).Text == "Zrestartuj GstarCAD", 7000);
                     Assert.StartsWith("Zaktualizowano", W(() => ((Label)Pole(p, "_updTxt")).Text));
+                    // klik w czerwony pasek: nic nie wysyla, tekst restartu zostaje
+                    string wyslane = null;
+                    Action<Gssoft.Gscad.ApplicationServices.Document, string> h = (d, t) => wyslane = t;
+                    Gssoft.Gscad.ApplicationServices.Document.TextSent += h;
+                    try { W(() => Klik((Control)Pole(p, "_updTxt"))); }
+                    finally { Gssoft.Gscad.ApplicationServices.Document.TextSent -= h; }
+                    Assert.Null(wyslane);
+                    Assert.StartsWith("Zaktualizowano", W(() => ((Label)Pole(p, "_updTxt")).Text));
                 }
                 finally { Dane.Current("2026.12.1", 100, "PL"); }
             });
