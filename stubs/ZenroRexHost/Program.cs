@@ -1,6 +1,7 @@
 // Stand-in for the CAD host program, as far as ZenroRex needs it: loads ZenroRex.dll as the host
 // does (ExtensionApplication attribute -> Initialize, Terminate at the end), builds a drawing from
-// commands (typed or from a file, one a line) and makes the calls the host makes during OSNAP,
+// commands (typed or from a file, one a line; LAYER, LINE, ARC, PLINE, BLOCK and INSERT each run as a
+// command of the drawing, with its events) and makes the calls the host makes during OSNAP,
 // EXTEND and TRIM, printing what it receives. It does not redraw or edit the drawing.
 //
 //   LAYER nazwa [ZENROREX] [OFF]
@@ -27,6 +28,7 @@ static class Program
 {
     static readonly Dictionary<string, ObjectId> Nazwy = new(StringComparer.OrdinalIgnoreCase);
     static ObjectId _blok = ObjectId.Null;
+    static readonly HashSet<string> Rysunkowe = new(StringComparer.OrdinalIgnoreCase) { "LAYER", "LINE", "ARC", "PLINE", "BLOCK", "INSERT" };
     static Document Dok => Application.DocumentManager.MdiActiveDocument;
 
     static int Main(string[] args)
@@ -44,7 +46,8 @@ static class Program
         {
             linia = linia.Trim();
             if (linia.Length == 0 || linia.StartsWith('#')) continue;
-            try { Wykonaj(linia.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
+            var a = linia.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            try { if (Rysunkowe.Contains(a[0])) Dok.RunCommand(a[0].ToUpperInvariant(), () => Wykonaj(a)); else Wykonaj(a); }
             catch (Exception e) { Console.WriteLine($"{linia}: BLAD {e.Message}"); }
         }
         app.Terminate();
