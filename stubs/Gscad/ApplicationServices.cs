@@ -44,9 +44,6 @@ namespace Gssoft.Gscad.ApplicationServices
             catch { CommandFailed?.Invoke(this, a); throw; }
             CommandEnded?.Invoke(this, a);
         }
-
-        /// <summary>Ends a running command by cancelling it (Esc).</summary>
-        public void CancelCommand(string globalName) => CommandCancelled?.Invoke(this, new CommandEventArgs(globalName));
     }
 
     public class DocumentCollectionEventArgs : EventArgs
@@ -62,7 +59,6 @@ namespace Gssoft.Gscad.ApplicationServices
         private readonly List<Document> _l = new List<Document>();
 
         public Document MdiActiveDocument { get; private set; }
-        public int Count => _l.Count;
         public IEnumerator GetEnumerator() => _l.ToArray().GetEnumerator();
 
         public event DocumentCollectionEventHandler DocumentCreated;
@@ -78,13 +74,6 @@ namespace Gssoft.Gscad.ApplicationServices
             MdiActiveDocument = d;
             DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(d));
             return d;
-        }
-
-        public void Close(Document d)
-        {
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(d));
-            _l.Remove(d);
-            if (MdiActiveDocument == d) MdiActiveDocument = _l.Count > 0 ? _l[_l.Count - 1] : null;
         }
     }
 

@@ -151,7 +151,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public ObjectId OwnerId { get; private set; }
         public Database Database => ObjectId.Database;
         public Handle Handle => ObjectId.Handle;
-        public bool IsErased { get; private set; }
+        public bool IsErased { get; }
 
         /// <summary>Extended data of every application, each run starting with its 1001 name.</summary>
         public ResultBuffer XData { get; set; }
@@ -171,7 +171,6 @@ namespace Gssoft.Gscad.DatabaseServices
             return wynik.Count == 0 ? null : new ResultBuffer(wynik.ToArray());
         }
 
-        public void Erase() => IsErased = true;
         public void Dispose() { }
 
         /// <summary>A copy outside the database (Explode).</summary>

@@ -35,7 +35,6 @@ namespace Gssoft.Gscad.Geometry
         public double Y { get; }
         public double Z { get; }
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vector3d GetNormal() { double l = Length; return new Vector3d(X / l, Y / l, Z / l); }
@@ -101,13 +100,7 @@ namespace Gssoft.Gscad.Geometry
         }
     }
 
-    public class Plane
-    {
-        public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
-        public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal; }
-        public Point3d PointOnPlane { get; }
-        public Vector3d Normal { get; }
-    }
+    public class Plane { }
 
     public class CircularArc3d
     {

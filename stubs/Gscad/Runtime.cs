@@ -23,13 +23,8 @@ namespace Gssoft.Gscad.Runtime
     public sealed class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
-
-    [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, NoHistory = 8, Session = 16 }
 
     /// <summary>Runtime class of a host type: its .NET type and DXF name.</summary>
     public sealed class RXClass

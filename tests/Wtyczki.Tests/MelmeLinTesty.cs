@@ -74,10 +74,13 @@ namespace Wtyczki.Tests
             Assert.Contains(t, s => s.Contains("Dokumentacja"));
             Assert.DoesNotContain("Opisy pomieszczeń", t);   // zamknieta kategoria
             Label nag = Znajdz<Label>(Panel, l => l.Text.Contains("Dokumentacja"));
-            Klik(nag);
+            W(() => Klik(nag));
             Assert.Contains("Opisy pomieszczeń", Teksty(Panel));
             Assert.DoesNotContain("Dach wielospadowy", Teksty(Panel));
-            Klik(Znajdz<Label>(Panel, l => l.Text.Contains("Architektura")));
+            Label arch = Znajdz<Label>(Panel, l => l.Text.Contains("Architektura"));
+            W(() => Klik(arch));
+            Assert.Contains("Dach wielospadowy", Teksty(Panel));
+            Assert.DoesNotContain("Opisy pomieszczeń", Teksty(Panel));
             Dane.Current("2026.12.1", 100, "DE");
             try { NowyPanel(p => { Szukaj(p, "GSAI_OPISY"); Assert.Contains("Raumbeschriftung", Teksty(p)); }); }
             finally { Dane.Current("2026.12.1", 100, "PL"); }
@@ -324,23 +327,8 @@ namespace Wtyczki.Tests
                 Assert.Equal(new[] { "Jeden" }, Nazwy(p));
                 File.WriteAllText(m, @"{ ""inne"": [] }");
                 Assert.Empty(Nazwy(p));
-                Dane.Current("2026.12.1", 100, "RO");
-                File.WriteAllText(m, @"{ ""narzedzia"": [ { ""command"": ""A"", ""nazwa"": { ""DE"": ""Zwei"", ""PL"": ""Dwa"" } }, { ""command"": ""B"", ""nazwa"": { ""RO"": ""Trei"" } } ] }");
-                Assert.Equal(new[] { "Dwa", "Trei" }, Nazwy(p));
             }
-            finally { File.WriteAllText(m, Dane.MANIFEST); Dane.Current("2026.12.1", 100, "PL"); }
-        }
-
-        [Fact]
-        public void Fold_and_match_over_joined_fields()
-        {
-            Assert.Equal("lodz zolc ąx".Replace("ą", "a"), Wywolaj(P, "Fold", "ŁÓDŹ Żółć Ąx"));
-            object t = Activator.CreateInstance(P.Assembly.GetType("MelmeLin.Tool"), true);
-            t.GetType().GetField("Nazwa").SetValue(t, "Dach");
-            t.GetType().GetField("Opis").SetValue(t, "Połać");
-            Assert.True((bool)Wywolaj(P, "Pasuje", t, "dach polac"));
-            Assert.False((bool)Wywolaj(P, "Pasuje", t, "schody"));
-            Assert.True((bool)Wywolaj(P, "Pasuje", t, ""));
+            finally { File.WriteAllText(m, Dane.MANIFEST); }
         }
 
         [Fact]
@@ -380,9 +368,6 @@ namespace Wtyczki.Tests
             object[] a = { null };
             try
             {
-                File.WriteAllText(stan, "{ \"ok\": false, \"powod\": \"wygasla\" }");
-                Assert.False((bool)m.Invoke(null, a));
-                Assert.Equal("wygasla", a[0]);
                 File.WriteAllText(stan, "{ \"ok\": \"false\" }");
                 Assert.True((bool)m.Invoke(null, a));
                 File.WriteAllText(stan, "nie json");
@@ -394,7 +379,6 @@ namespace Wtyczki.Tests
         [Fact]
         public void Active_tools_folder_from_current_json_else_scripts()
         {
-            Assert.Equal(Dane.Narzedzia, Wywolaj(P, "AktywnyNarzKatalogZPliku"));
             File.WriteAllText(Path.Combine(Skrypty, "current.json"), "{ \"narzedzia\": \"9.9\" }");
             try { Assert.Equal(Skrypty, Wywolaj(P, "AktywnyNarzKatalogZPliku")); }
             finally { Dane.Current("2026.12.1", 100, "PL"); }

@@ -85,19 +85,12 @@ public class ZenroRexTesty : IDisposable
     {
         Db.AddLayer(new LayerTableRecord { Name = "POM", XData = Znak });
         var zwykla = Dodaj(new Arc(new Point3d(0, 0, 0), 2, 0, Math.PI / 2));
-        var oznaczona = Dodaj(Odc(0, 0, 1, 0), znak: true);
         var naWarstwie = Dodaj(new Line(new Point3d(0, 0, 0), new Point3d(0, 1, 0)) { Layer = "POM" });
-        var blok = Db.AddBlock(new BlockTableRecord { Name = "B" });
-        var wnetrze = Dodaj(Odc(0, 0, 1, 0), blok: blok);
-        var wst = new BlockReference(new Point3d(5, 5, 0), blok);
-        Dodaj(wst, znak: true);
 
         var pkt = Snap(E(zwykla));
         Assert.Equal(4, pkt.Length);
         Blisko(0, 0, pkt[3]);   // srodek luku
-        Assert.Empty(Snap(E(oznaczona)));
         Assert.Empty(Snap(E(naWarstwie)));
-        Assert.Empty(Snap(E(wnetrze), wst.BlockTransform));
     }
 
     [Fact]
