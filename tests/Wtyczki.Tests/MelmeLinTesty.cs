@@ -317,7 +317,7 @@ namespace Wtyczki.Tests
             W(() => ((IEnumerable)Wywolaj(p, "WczytajManifest")).Cast<object>().Select(t => (string)t.GetType().GetField("Nazwa").GetValue(t)).ToList());
 
         [Fact]
-        public void Manifest_shapes_array_object_missing_list_and_market_dictionary()
+        public void Manifest_shapes_array_and_object_missing_list()
         {
             string m = Path.Combine(Dane.Narzedzia, "manifest.json");
             var p = Panel;

@@ -81,7 +81,7 @@ public class ZenroRexTesty : IDisposable
     }
 
     [Fact]
-    public void Osnap_tagged_entity_tagged_layer_and_tagged_insert_give_no_points()
+    public void Osnap_untagged_arc_gives_points_line_on_tagged_layer_none()
     {
         Db.AddLayer(new LayerTableRecord { Name = "POM", XData = Znak });
         var zwykla = Dodaj(new Arc(new Point3d(0, 0, 0), 2, 0, Math.PI / 2));
