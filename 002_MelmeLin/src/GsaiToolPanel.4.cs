@@ -444,7 +444,9 @@ namespace MelmeLin
                     // The send runs on the thread pool so the blocking HTTP call does not freeze
                     // the dialog. The text boxes are read here, on the UI thread, before the task
                     // starts.
-                    Task.Run(() => WyslijUwage(cmd, wer, tresc, (ebox.Text ?? "").Trim(), zrzuty, delegate(bool ok, string blad)
+                    // The worker gets a copy of the list, since "+ Dodaj zrzut" stays usable.
+                    List<string> doWyslania = new List<string>(zrzuty);
+                    Task.Run(() => WyslijUwage(cmd, wer, tresc, (ebox.Text ?? "").Trim(), doWyslania, delegate(bool ok, string blad)
                     {
                         // The callback arrives on the worker thread, so every control update is
                         // marshalled back through BeginInvoke.
@@ -458,8 +460,12 @@ namespace MelmeLin
                 };
                 foreach (Control cc in new Control[] { naglowek, zakres, wstep, lblTresc, tbox, lic, lblEmail, ebox, plus, zlbl, lblInne, stat, wys })
                     dlg.Controls.Add(cc);
+                // The dialog does not dispose its controls' fonts; they go after it.
+                List<Font> fonty = new List<Font>();
+                foreach (Control cc in dlg.Controls) fonty.Add(cc.Font);
                 // This is modal. The screenshot list and the flags live only as long as this call.
-                dlg.ShowDialog(this);
+                using (dlg) dlg.ShowDialog(this);
+                foreach (Font f in fonty) f.Dispose();
             }
             catch (Exception ex)
             {
@@ -632,7 +638,13 @@ namespace MelmeLin
                 // first entry is treated as the newest, so only entries newer than it get the tag
                 // next time.
                 ConowegoZapiszBaseline(wpisy[0].Data);
-                dlg.ShowDialog(this);
+                // fonty wpisow nie sa zwalniane razem z oknem; zwalniane po nim
+                List<Font> fonty = new List<Font>();
+                foreach (Control cc in body.Controls) fonty.Add(cc.Font);
+                using (dlg)
+                using (tip)
+                    dlg.ShowDialog(this);
+                foreach (Font f in fonty) f.Dispose();
             }
             catch (Exception ex) { Log.W("[BLAD] co nowego: " + ex.Message); OpenUrl("https://pomoc.example"); }
         }

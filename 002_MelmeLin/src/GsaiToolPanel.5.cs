@@ -237,7 +237,12 @@ namespace MelmeLin
                 // Every control is rebuilt under the new colours. The update banner, tooltip and
                 // light are then restored from _ledStan, because the new controls start out in
                 // their default state.
+                List<Control> stare = new List<Control>();
+                foreach (Control c in Controls) stare.Add(c);
                 Controls.Clear();
+                foreach (Control c in stare) { try { c.Dispose(); } catch { } }
+                // BudujUklad tworzy nowy ToolTip; stary trzyma wpisy usunietych kontrolek
+                try { _tt?.Dispose(); } catch { }
                 _cards.Clear();
                 BudujUklad();
                 Przebuduj(_search != null ? _search.Text : "");

@@ -128,6 +128,8 @@ namespace MelmeLin
             DbPanel.MouseEnter += (s, e) => { DbPanel.Tag = "on"; DbPanel.Invalidate(); };
             DbPanel.MouseLeave += (s, e) => { DbPanel.Tag = null; DbPanel.Invalidate(); };
             DbPanel.Tag = null;
+            // fonty karty zwalniane razem z karta
+            DbPanel.Disposed += (s, e) => { opFont.Dispose(); fT.Dispose(); fU.Dispose(); };
             return DbPanel;
         }
 

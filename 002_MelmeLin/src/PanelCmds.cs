@@ -49,6 +49,8 @@ namespace MelmeLin
         [DllImport("user32.dll")]
         private static extern bool GetWindowRect(IntPtr h, out RECT r);
         [DllImport("user32.dll")]
+        private static extern uint GetWindowThreadProcessId(IntPtr h, out uint pid);
+        [DllImport("user32.dll")]
         private static extern bool MoveWindow(IntPtr h, int x, int y, int w, int ht, bool repaint);
 
         internal static bool Zadokowany()
@@ -122,7 +124,7 @@ namespace MelmeLin
             Log.W("dok start: pierwszy=" + pierwszy + " flaga=" + prefs + " " + StanDoku());
             string[] pf = prefs.Split(';');
             // domyslnie pelne okno, chyba ze zapisano rozmiar plywajacego okna
-            Size startR = new Size(OKNO_W, OKNO_H);
+            Size startR = RozmiarDpi(OKNO_W, OKNO_H);
             try
             {
                 // A broken size field keeps the default size; a saved size is raised to at least
@@ -160,8 +162,8 @@ namespace MelmeLin
             }
             if (!startDokowany && pierwszy)
             {
-                Try("Size2", () => _ps.Size = RozmiarDpi(OKNO_W, OKNO_H));
-                Try("center", () => WysrodkujWGs(OKNO_W, OKNO_H));
+                Try("Size2", () => _ps.Size = startR);
+                Try("center", () => WysrodkujWGs(startR.Width, startR.Height));
             }
             Try("dok-init", () => { Zadokowany(); _panel?.PrzebudujZewn(); });
             // A palette shown again while floating may sit on a screen that was removed.
@@ -624,12 +626,15 @@ namespace MelmeLin
             if (hw != IntPtr.Zero) { MoveWindow(hw, nx, ny, w, h, true); Log.W("panel wysrodkowany w GS"); }
         }
 
-        // okno palety = okno o tytule zawierajacym "Powertools"
+        // okno palety = okno tego procesu o tytule zawierajacym "Powertools"
         private static IntPtr ZnajdzOknoPalety()
         {
             IntPtr found = IntPtr.Zero;
+            uint nasz = (uint)Process.GetCurrentProcess().Id;
             EnumWindows((h, l) =>
             {
+                // Windows of other programs are skipped even when their title has the word.
+                if (GetWindowThreadProcessId(h, out uint pid) == 0 || pid != nasz) return true;
                 var sb = new StringBuilder(256); GetWindowText(h, sb, sb.Capacity);
                 // Enumeration stops at the first window whose title contains the word, case
                 // ignored.

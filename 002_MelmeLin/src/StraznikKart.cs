@@ -30,6 +30,8 @@ namespace MelmeLin
         private static System.Windows.Forms.Timer _t;
         private static readonly List<DateTime> _termin = new List<DateTime>();
         private static string _powod = "";
+        // Obszar roboczy, z ktorego ostatnio wczytano profil.
+        private static string _wsProfilu;
 
         // ---------------------------------------------------------------- odczyt profilu
 
@@ -52,6 +54,9 @@ namespace MelmeLin
                 // is searched below.
                 try { ws = Application.GetSystemVariable("WSCURRENT") as string ?? ""; }
                 catch { }
+                // After a workspace switch the list of the previous workspace no longer holds.
+                if (_wsProfilu != null && _wsProfilu != ws) _ukryte.Clear();
+                _wsProfilu = ws;
 
                 // With no workspace, or none matching, the whole file is scanned, so Show="false"
                 // entries from every workspace are collected.
@@ -94,7 +99,7 @@ namespace MelmeLin
                         ? grp.Groups[1].Value + "#" + id.Groups[1].Value
                         : id.Groups[1].Value);
                 }
-                // Entries from an earlier call stay in the set; they are never cleared.
+                // Entries from an earlier call for the same workspace stay in the set.
                 Log.Wf("straznik-kart: profil " + sciezka + " ws=" + ws +
                        " ukryte=[" + string.Join(",", _ukryte) + "]");
             }

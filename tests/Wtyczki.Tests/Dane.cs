@@ -30,7 +30,8 @@ namespace Wtyczki.Tests
             Directory.CreateDirectory(prof);
             File.WriteAllText(Path.Combine(prof, "profile.gws"), @"<Profile><Ribbon Workspace=""Rysowanie 2D"">
   <WSRibbonTabSourceReference MenuGroup=""GSCAD"" TabId=""ID_TabExpress"" Show=""false"" />
-  <WSRibbonTabSourceReference MenuGroup=""GSCAD"" TabId=""ID_TabHome"" Show=""true"" /></Ribbon></Profile>");
+  <WSRibbonTabSourceReference MenuGroup=""GSCAD"" TabId=""ID_TabHome"" Show=""true"" /></Ribbon>
+  <Ribbon Workspace=""Inny""><WSRibbonTabSourceReference TabId=""ID_TabInny"" Show=""false"" /></Ribbon></Profile>");
         }
 
         static bool _melmelin;

@@ -306,6 +306,16 @@ namespace Wtyczki.Tests
             W(() => Wywolaj(typeof(PanelApp).Assembly.GetType("MelmeLin.StraznikKart"), "Zaplanuj", "test", new[] { 300 }));
             CzekajPrawda(() => !tab.IsVisible, 3000);
             Assert.True(W(() => RibbonServices.RibbonPaletteSet.RibbonControl.FindTab("ID_TabHome").IsVisible));
+
+            // inny obszar roboczy: lista poprzedniego nie zostaje
+            var sk = typeof(PanelApp).Assembly.GetType("MelmeLin.StraznikKart");
+            try
+            {
+                W(() => { App.SetSystemVariable("WSCURRENT", "Inny"); Wywolaj(sk, "WczytajProfil"); });
+                Assert.True((bool)Wywolaj(sk, "Ukryta", "ID_TabInny"));
+                Assert.False((bool)Wywolaj(sk, "Ukryta", "ID_TabExpress"));
+            }
+            finally { W(() => { App.SetSystemVariable("WSCURRENT", "Rysowanie 2D"); Wywolaj(sk, "WczytajProfil"); }); }
         }
 
         // ---------------- rules ----------------
