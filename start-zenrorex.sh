@@ -7,5 +7,5 @@ PLIK=${1:-}
 case "$PLIK" in ""|-|/*) ;; *) PLIK="$PWD/$PLIK" ;; esac
 cd "$(dirname "$0")"
 dotnet build stubs/ZenroRexHost -c Release -nologo -v q >/dev/null
-dotnet build 003_ZenroRex -c Release -nologo -v q >/dev/null
-dotnet stubs/ZenroRexHost/bin/Release/net10.0/ZenroRexHost.dll 003_ZenroRex/bin/Release/net10.0/ZenroRex.dll "${PLIK:-stubs/ZenroRexHost/przyklad.txt}"
+dotnet build ZenroRex -c Release -nologo -v q >/dev/null
+dotnet stubs/ZenroRexHost/bin/Release/net10.0/ZenroRexHost.dll ZenroRex/bin/Release/net10.0/ZenroRex.dll "${PLIK:-stubs/ZenroRexHost/przyklad.txt}"

@@ -25,4 +25,4 @@ fi
 stubs/Aktualizacje/serwer.sh start || echo "serwer aktualizacji nie wystartowal (root: /etc/hosts, port 443) - lampka bedzie Offline"
 trap 'stubs/Aktualizacje/serwer.sh stop' EXIT
 mono stubs/GscadHost/bin/$BIN/net48/GscadHost.exe \
-    001_GsaiStart/bin/$BIN/net48/GsaiStart.dll 002_MelmeLin/bin/$BIN/net48/MelmeLin.dll
+    GsaiStart/bin/$BIN/net48/GsaiStart.dll MelmeLin/bin/$BIN/net48/MelmeLin.dll

@@ -11,7 +11,7 @@ done
 # beside the host program (libkernel32.so also beside GsaiStart.dll); for the tests beside their
 # host too, with pyloader.grx apart in natywne/ (a test loads it when it wants it in the process)
 R=../..
-for d in $R/stubs/GscadHost/bin/Release/net48 $R/001_GsaiStart/bin/Release/net48 $R/tests/Wtyczki.Tests/bin/Release/net48; do
+for d in $R/stubs/GscadHost/bin/Release/net48 $R/GsaiStart/bin/Release/net48 $R/tests/Wtyczki.Tests/bin/Release/net48; do
     [ -d $d ] && cp bin/libkernel32.so $d/
 done
 [ -d $R/stubs/GscadHost/bin/Release/net48 ] && cp bin/pyloader.grx bin/pyloader3_11.dll $R/stubs/GscadHost/bin/Release/net48/
