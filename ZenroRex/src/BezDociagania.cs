@@ -158,6 +158,6 @@ internal sealed class Koniec
         if (k <= _sweep + e) return -1;                  // lezy na luku, nie za nim
         // Past the end the angle beyond is k minus sweep; past the start it is what remains to a
         // full turn, e.g. sweep π/2 and k 3π/2 give π/2 beyond the start.
-        return _start ? 6.2831853071795864 - k : k - _sweep;
+        return _start ? System.Math.Tau - k : k - _sweep;
     }
 }

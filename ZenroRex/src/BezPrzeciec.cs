@@ -45,34 +45,34 @@ public class BezPrzeciec : GeometryOverrule
             Silnik.PrzeciecWywolan++;
 
             // Przy ExtendArgument granica jest entity, w pozostalych przypadkach other.
-            Entity? zasrauba = typ == Intersect.ExtendArgument ? entity : other;
-            Entity? granica = typ == Intersect.ExtendArgument ? other : entity;
-            // With ExtendArgument the roles are swapped, so zasrauba always holds the object
-            // checked for the mark and granica the other one.
-            if (zasrauba is null || granica is null) return false;
+            Entity? granica = typ == Intersect.ExtendArgument ? entity : other;
+            Entity? cel = typ == Intersect.ExtendArgument ? other : entity;
+            // With ExtendArgument the roles are swapped, so granica always holds the object
+            // checked for the mark and cel the other one.
+            if (granica is null || cel is null) return false;
 
             // Trzeba porownac ObjectId, nie referencje.
-            if (zasrauba.ObjectId == granica.ObjectId) return false;
+            if (granica.ObjectId == cel.ObjectId) return false;
 
-            // Only the mark on zasrauba decides skipping; a marked granica is still intersected
+            // Only the mark on granica decides skipping; a marked cel is still intersected
             // normally.
-            bool oznaczona = Znacznik.Wylaczony(zasrauba, null);
+            bool oznaczona = Znacznik.Wylaczony(granica, null);
             if (oznaczona) Silnik.PrzeciecPominieto++;
 
             // Logowane sa tylko pierwsze wywolania.
             if (Silnik.PrzeciecWywolan <= 30)
             {
                 Silnik.Log(
-                    $"EXTEND/TRIM: cel={granica.Handle} ({granica.GetType().Name}, {granica.Layer}) " +
-                    $"granica={zasrauba.Handle} ({zasrauba.GetType().Name}, {zasrauba.Layer}) " +
+                    $"EXTEND/TRIM: cel={cel.Handle} ({cel.GetType().Name}, {cel.Layer}) " +
+                    $"granica={granica.Handle} ({granica.GetType().Name}, {granica.Layer}) " +
                     $"typ={typ}" + (oznaczona ? " -> granica pominieta" : " -> bez zmian"));
             }
 
             // Przy EXTEND w miejsce pominietej granicy podstawiamy przeciecia
             // z realnymi obiektami.
-            if (oznaczona && Silnik.Extend && typ == Intersect.ExtendThis && ReferenceEquals(granica, entity))
+            if (oznaczona && Silnik.Extend && typ == Intersect.ExtendThis && ReferenceEquals(cel, entity))
             {
-                Podstaw(granica, zasrauba, typ, plaszczyzna, wynik);
+                Podstaw(cel, granica, typ, plaszczyzna, wynik);
             }
             // Returning true makes the caller skip the base call, so the marked object adds no
             // intersection points of its own.
@@ -98,17 +98,16 @@ public class BezPrzeciec : GeometryOverrule
         _wew = true;
         try
         {
-            if (cel is not Curve polilinia)
+            if (cel is not Curve krzywa)
             {
                 Silnik.Log($"EXTEND podmiana: cel nie jest krzywa ({cel.GetType().Name})");
                 return;
             }
 
-            Koniec? nn = null;
-            var konce = Koniec.Zbuduj(polilinia);
+            var konce = Koniec.Zbuduj(krzywa);
             // Zbuduj returns null entries for zero-length or unsupported polyline segments; one
             // null end is enough to abandon substitution.
-            if (konce is null || System.Array.IndexOf(konce, nn) >= 0)
+            if (konce is null || System.Array.IndexOf(konce, null) >= 0)
             {
                 Silnik.Log(
                     $"EXTEND podmiana: pominieta ({cel.GetType().Name}" +
@@ -126,13 +125,13 @@ public class BezPrzeciec : GeometryOverrule
                 // Each raw point is assigned to the end it lies beyond most closely; points on the
                 // curve or behind both ends (distance at most 1e-9) mark no end.
                 int blizszy = -1;
-                double db = double.MaxValue;
+                double najblizsza = double.MaxValue;
                 for (int i = 0; i < konce.Length; i++)
                 {
                     double d = konce[i].Droga(p);
-                    if (d <= 1e-9 || d >= db)
+                    if (d <= 1e-9 || d >= najblizsza)
                         continue;
-                    db = d;
+                    najblizsza = d;
                     blizszy = i;
                 }
                 if (blizszy >= 0)

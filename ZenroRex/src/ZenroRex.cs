@@ -25,10 +25,10 @@ namespace ZenroRex
         private static readonly HashSet<Document> _podpiete = new HashSet<Document>();
         private static bool _hookiDokumentow;
         private static int _wpisow;
-        // --- test 2: czy BezPrzeciec rzeczywiscie trafia na sciezke przeciecia ---
+        // --- czy BezPrzeciec rzeczywiscie trafia na sciezke przeciecia ---
         public static int PrzeciecWywolan;
         public static int PrzeciecPominieto;
-        // --- test 8: EXTEND/TRIM — rozstrzygniecie na wyborze ---
+        // --- EXTEND/TRIM — rozstrzygniecie na wyborze ---
         public static bool Extend;
         public static int ZdarzenWyboru;
         public static int Podstawien;
@@ -278,7 +278,7 @@ namespace ZenroRex
             Wpis w;
             long now = System.Environment.TickCount64;
             if (_wyst.TryGetValue(btrId, out w) && now - w.Tick < w.Ttl) return w.L;
-            System.Diagnostics.Stopwatch skret = System.Diagnostics.Stopwatch.StartNew();
+            System.Diagnostics.Stopwatch stoper = System.Diagnostics.Stopwatch.StartNew();
             List<Wyst> lista = new List<Wyst>();
             BlockTableRecord btr = tr.GetObject(btrId, OpenMode.ForRead) as BlockTableRecord;
             if (btr != null)
@@ -305,10 +305,10 @@ namespace ZenroRex
                             lista.Add(new Wyst { M = w2.M * m, Wyl = w2.Wyl || wyl });
                         }
                 }
-            long sec1 = skret.ElapsedMilliseconds;
+            long czasMs = stoper.ElapsedMilliseconds;
 
             // czas waznosci pamieci: 40x czas wyliczania, od 0,4 s do 8 s
-            long ttl = System.Math.Min(8000, System.Math.Max(400, sec1 * 40));
+            long ttl = System.Math.Min(8000, System.Math.Max(400, czasMs * 40));
             // When more than 500 blocks are cached, all entries are dropped before adding this
             // one.
             if (_wyst.Count > 500) _wyst.Clear();
