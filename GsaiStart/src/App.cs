@@ -225,13 +225,13 @@ namespace GsaiStart
                 string py = null;
                 if (pydPlik != null)
                 {
-                    string[] czC = Path.GetFileNameWithoutExtension(pydPlik).Split('_');
+                    string[] czesci = Path.GetFileNameWithoutExtension(pydPlik).Split('_');
                     // Example: pyloader3_11.dll splits into "pyloader3" and "11", giving
                     // python311.dll. A name without '_' leaves py null and repair impossible.
-                    if (czC.Length >= 2) py = "python3" + czC[1] + ".dll";
+                    if (czesci.Length >= 2) py = "python3" + czesci[1] + ".dll";
                 }
-                bool czyPydIMabaka = pydPlik != null && GetModuleHandleW(pydPlik) != IntPtr.Zero;
-                bool czyPydIModuł = py != null && GetModuleHandleW(py) != IntPtr.Zero;
+                bool czyPydZaladowany = pydPlik != null && GetModuleHandleW(pydPlik) != IntPtr.Zero;
+                bool czyPythonZaladowany = py != null && GetModuleHandleW(py) != IntPtr.Zero;
                 string pythonZrodlo = null;
                 string pythonKat = py == null ? null : KatalogPythona(py, out pythonZrodlo);
                 bool czyWPath = pythonKat != null && PathMaKatalog(pythonKat);
@@ -240,7 +240,7 @@ namespace GsaiStart
                 if (!_diagnozaZrobiona)
                 {
                     _diagnozaZrobiona = true;
-                    Log("diag: pyloader.grx=" + grxPlik + "; modul " + pydPlik + (czyPydIMabaka ? " ZALADOWANY" : " NIEZALADOWANY") + "; " + py + (czyPydIModuł ? " zaladowany" : " NIEzaladowany"));
+                    Log("diag: pyloader.grx=" + grxPlik + "; modul " + pydPlik + (czyPydZaladowany ? " ZALADOWANY" : " NIEZALADOWANY") + "; " + py + (czyPythonZaladowany ? " zaladowany" : " NIEzaladowany"));
                     Log("diag: katalog Pythona (" + py + ")=" + (pythonKat ?? "NIE ZNALEZIONO") + " [" + (pythonZrodlo ?? "-") + "]; w PATH procesu=" + (pythonKat == null ? "?" : czyWPath ? "TAK" : "NIE"));
                     string rodzic = "?";
                     try
@@ -265,7 +265,7 @@ namespace GsaiStart
                 }
 
                 // B) NAPRAWA - tylko gdy modul pyloader*_*.dll nie jest zaladowany.
-                if (czyPydIMabaka) { Log("NAPRAWA zbedna: modul pyloader3 jest zaladowany, 0 ma inna przyczyne"); return null; }
+                if (czyPydZaladowany) { Log("NAPRAWA zbedna: modul pyloader3 jest zaladowany, 0 ma inna przyczyne"); return null; }
                 if (pyd == null) { Log("NAPRAWA niemozliwa: brak pliku pyloader*_*.dll obok pyloader.grx"); return null; }
                 if (pythonKat == null) { Log("NAPRAWA niemozliwa: nie znaleziono " + py + " w PATH systemowym/uzytkownika ani w katalogu domyslnym"); return null; }
                 // 1) katalog Pythona do PATH procesu, 2) LoadLibraryEx modulu, 3) initPython(),
@@ -311,7 +311,7 @@ namespace GsaiStart
                     fn = Marshal.GetDelegateForFunctionPointer<StartReg>(adFn);
                 }
                 string doc = ""; try { doc = G.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Name; } catch { }
-                bool nasterOk = true, nasterZnaleziony = false, diagOdpalona = false;
+                bool loaderOk = true, loaderZnaleziony = false, diagOdpalona = false;
                 foreach (string script in PlikiZeStartupu())
                 {
                     string nazwa = Path.GetFileName(script);
@@ -323,9 +323,9 @@ namespace GsaiStart
                     // A zero result alone is not taken as failure: if the tick rose during the
                     // call, the loader started anyway. Only the GSAI_LOADER.py result decides the
                     // return value; other scripts are only logged.
-                    if (loader) { nasterZnaleziony = true; nasterOk = (wynik != 0) || Tick() > przed; }
+                    if (loader) { loaderZnaleziony = true; loaderOk = (wynik != 0) || Tick() > przed; }
                     // Nieudany GSAI_LOADER: jednorazowa diagnoza i naprawa, potem ponowne wywolanie.
-                    if (loader && !nasterOk && !diagOdpalona && _fnWlasny == null)
+                    if (loader && !loaderOk && !diagOdpalona && _fnWlasny == null)
                     {
                         diagOdpalona = true;
                         StartReg naprawiona = DiagnozujINapraw(hGrx);
@@ -335,13 +335,13 @@ namespace GsaiStart
                             przed = Tick();
                             wynik = fn(script);
                             Log("[" + Path.GetFileName(doc) + "] " + nazwa + " (po NAPRAWIE) -> " + wynik + " tick " + przed + "->" + Tick());
-                            nasterOk = (wynik != 0) || Tick() > przed;
+                            loaderOk = (wynik != 0) || Tick() > przed;
                         }
                     }
                 }
                 // When GSAI_LOADER.py is not registered in the startup list there is nothing to
                 // wait for, so this counts as success and no retries are scheduled.
-                return nasterZnaleziony ? nasterOk : true;   // brak GSAI_LOADER w startupie => sukces
+                return loaderZnaleziony ? loaderOk : true;   // brak GSAI_LOADER w startupie => sukces
             }
             catch (Exception e) { Log("BLAD " + e); return false; }
         }
@@ -352,13 +352,13 @@ namespace GsaiStart
         /// </summary>
         static List<string> PlikiZeStartupu()
         {
-            var plik = new List<string>();
+            var pliki = new List<string>();
             string product = null, cprofile = null;
             try
             {
                 product = (string)typeof(G.DatabaseServices.HostApplicationServices)
                     .GetProperty("UserRegistryProductRootKey")
-                    .GetValue((G.DatabaseServices.HostApplicationServices)G.DatabaseServices.HostApplicationServices.Current);
+                    .GetValue(G.DatabaseServices.HostApplicationServices.Current);
             }
             catch (Exception ex) { Log("root BLAD " + ex.Message); }
             try { cprofile = (string)G.ApplicationServices.Core.Application.GetSystemVariable("CPROFILE"); }
@@ -369,7 +369,7 @@ namespace GsaiStart
             // no scripts to load.
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(klucz))
             {
-                if (k == null) { Log("brak klucza Startup"); return plik; }
+                if (k == null) { Log("brak klucza Startup"); return pliki; }
                 // Numerowane wartosci: 1Startup, 2Startup ...;
                 // sortujemy po numerze, nie po nazwie ("10" < "2" alfabetycznie).
                 var poNr = new SortedDictionary<int, string>();
@@ -384,9 +384,9 @@ namespace GsaiStart
                     if (!string.IsNullOrEmpty(sciezka) && sciezka.EndsWith(".py", StringComparison.OrdinalIgnoreCase))
                         poNr[nr] = sciezka;
                 }
-                plik.AddRange(poNr.Values);
+                pliki.AddRange(poNr.Values);
             }
-            return plik;
+            return pliki;
         }
     }
 }
