@@ -11,10 +11,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing;
 using Microsoft.Win32;
-using WRect = System.Windows.Rect;
-using WPoint = System.Windows.Point;
-using WDP = System.Windows.DragDropEffects;
-using WDO = System.Windows.Forms.DragDropEffects;
 using App = Gssoft.Gscad.ApplicationServices.Core.Application;
 
 namespace MelmeLin
@@ -391,11 +387,11 @@ namespace MelmeLin
                     Left = D(16), Top = D(356), AutoSize = true, Cursor = Cursors.Hand, Padding = new Padding(D(8), D(5), D(8), D(5)),
                     BorderStyle = BorderStyle.FixedSingle,
                 };
-                Label zlbl = new Label { Text = "dołączono 0 / 3", ForeColor = _m.Muted, Font = new Font("Segoe UI", 8.5f), Left = plus.Left + plus.PreferredWidth + D(14), Top = D(360), AutoSize = true };
+                Label zlbl = new Label { Text = "dołączono 0 / " + UWAGI_OBRAZ_ILE, ForeColor = _m.Muted, Font = new Font("Segoe UI", 8.5f), Left = plus.Left + plus.PreferredWidth + D(14), Top = D(360), AutoSize = true };
                 plus.Click += delegate
                 {
                     // At most three screenshots. The counter label shows the same limit.
-                    if (zrzuty.Count >= 3) { MessageBox.Show(dlg, "Najwyżej 3 zrzuty.", "GSAI", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                    if (zrzuty.Count >= UWAGI_OBRAZ_ILE) { MessageBox.Show(dlg, "Najwyżej 3 zrzuty.", "GSAI", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                     System.Windows.Forms.OpenFileDialog fd = new System.Windows.Forms.OpenFileDialog { Filter = "Zrzuty (PNG, JPG)|*.png;*.jpg;*.jpeg", Title = "Dodaj zrzut" };
                     if (fd.ShowDialog(dlg) != DialogResult.OK) return;
                     try
@@ -403,13 +399,13 @@ namespace MelmeLin
                         var info = new FileInfo(fd.FileName);
                         // The size check is per file, at 3 MiB (3 * 1024 * 1024 bytes). It runs
                         // before decoding.
-                        if (info.Length > 3 * 1024 * 1024) { MessageBox.Show(dlg, "Plik jest za duży (najwyżej ~3 MB łącznie).", "GSAI", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                        if (info.Length > UWAGI_OBRAZ_MAX_B) { MessageBox.Show(dlg, "Plik jest za duży (najwyżej ~3 MB łącznie).", "GSAI", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                         var bmp = new System.Windows.Media.Imaging.BitmapImage();
                         // The image is decoded only to reject files that are not valid images. The
                         // bitmap is then discarded and only the path is kept.
                         bmp.BeginInit(); bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; bmp.UriSource = new Uri(fd.FileName); bmp.EndInit(); bmp.Freeze();
                         zrzuty.Add(fd.FileName);
-                        zlbl.Text = "dołączono " + zrzuty.Count + " / 3";
+                        zlbl.Text = "dołączono " + zrzuty.Count + " / " + UWAGI_OBRAZ_ILE;
                     }
                     catch { MessageBox.Show(dlg, "Nie udało się wczytać pliku.", "GSAI", MessageBoxButtons.OK, MessageBoxIcon.Information); }
                 };
@@ -604,14 +600,11 @@ namespace MelmeLin
                         {
                             ForeColor = _m.Muted, Font = fOp, Left = D(0), Top = y, Width = W, AutoSize = false, Height = opH,
                         };
-                        // The text is copied into a local so each Paint handler draws its own
-                        // entry's description.
-                        string _opis = w.Opis;
                         o.Paint += delegate(object s, PaintEventArgs ev)
                         {
                             // The text is drawn by hand so EndEllipsis applies to wrapped text.
                             // NoPrefix keeps '&' from turning into a mnemonic.
-                            TextRenderer.DrawText(ev.Graphics, _opis, fOp,
+                            TextRenderer.DrawText(ev.Graphics, w.Opis, fOp,
                                 new Rectangle(0, 0, o.Width, o.Height), _m.Muted,
                                 TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                         };

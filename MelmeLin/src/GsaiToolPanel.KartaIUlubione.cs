@@ -28,17 +28,17 @@ namespace MelmeLin
             // The description box is sized to three lines of the description font, whatever the
             // text length; longer text is cut with an ellipsis when painted.
             int opH = TextRenderer.MeasureText("Ag\nAg\nAg", opFont, new Size(4096, 4096), TextFormatFlags.WordBreak).Height + d(2);
-            int leachTop = topN + opH + d(8);
+            int przyciskTop = topN + opH + d(8);
             // Card height is the larger of the text column and the icon with padding on both
             // sides, so a short text column never clips the icon.
-            int high = Math.Max(leachTop + tU + d(10), pad + ikS + pad);
+            int wysokosc = Math.Max(przyciskTop + tU + d(10), pad + ikS + pad);
 
-            var DbPanel = new DbPanel { Left = left, Top = top, Width = w, Height = high, BackColor = _m.Card };
-            DbPanel.Paint += (s, e) => {
-                using (var pen = new Pen((DbPanel.Tag as string) == "on" ? _m.Blue : _m.Bd))
-                    e.Graphics.DrawRectangle(pen, 0, 0, DbPanel.Width - 1, DbPanel.Height - 1);
+            var karta = new DbPanel { Left = left, Top = top, Width = w, Height = wysokosc, BackColor = _m.Card };
+            karta.Paint += (s, e) => {
+                using (var pen = new Pen((karta.Tag as string) == "on" ? _m.Blue : _m.Bd))
+                    e.Graphics.DrawRectangle(pen, 0, 0, karta.Width - 1, karta.Height - 1);
             };
-            DbPanel.Controls.Add(new DbPanel { Left = 1, Top = 1, Width = d(4), Height = high - 2, BackColor = kol });
+            karta.Controls.Add(new DbPanel { Left = 1, Top = 1, Width = d(4), Height = wysokosc - 2, BackColor = kol });
 
             var img = Ikona(t.Command);
             // Takes the first letter of the name, or of the command when the name is empty; an
@@ -60,35 +60,35 @@ namespace MelmeLin
                         e.Graphics.DrawString(litera, fl, bw, new RectangleF(0, 0, n, n), sfl);
                 }
             };
-            DbPanel.Controls.Add(ico);
+            karta.Controls.Add(ico);
 
             // prawa kolumna: flaga | odstęp | gwiazdka | odstęp
             int tx = pad + ikS + d(10);
             // The star and flag glyphs are square, one title line high, with a gap of at least 6
             // px between them.
-            int curW = tN;
+            int glif = tN;
             int odst = Math.Max(6, tN / 3);
             // The star sits at the far right and the flag one gap and one glyph to its left; the
             // title width stops before the flag.
-            int xD = w - odst - curW;
-            int xG = xD - odst - curW;
+            int xD = w - odst - glif;
+            int xG = xD - odst - glif;
 
             var label = new Label {
                 Left = tx, Top = dl, Width = Math.Max(20, xG - odst - tx), Height = tN,
                 ForeColor = _m.Ink, BackColor = _m.Card, Font = fT,
                 Text = t.Nazwa.Length > 0 ? t.Nazwa : t.Command
             };
-            DbPanel.Controls.Add(label);
+            karta.Controls.Add(label);
 
             var star = new Label {
-                Left = xD, Top = dl, Width = curW, Height = curW, AutoSize = false,
+                Left = xD, Top = dl, Width = glif, Height = glif, AutoSize = false,
                 ForeColor = System.Drawing.Color.Transparent, BackColor = _m.Card, Cursor = Cursors.Hand,
                 Text = "", Tag = (fav ? "favY:" : "favN:") + t.Command
             };
             star.Paint += MalujGlif;
             star.Click += (s, e) => TogglFav(t.Command, t.Nazwa.Length > 0 ? t.Nazwa : t.Command, star);
             _tt.SetToolTip(star, fav ? "Usuń z ulubionych (zdejmij ze wstążki)" : "Dodaj do ulubionych → wstążka Ai Powertools");
-            DbPanel.Controls.Add(star);
+            karta.Controls.Add(star);
 
             string opis = t.Opis ?? "";
             var desc = new DbPanel { Left = tx, Top = topN, Width = w - tx - d(12), Height = opH, BackColor = _m.Card };
@@ -97,40 +97,40 @@ namespace MelmeLin
             if (opis.Length > 0) {
                 string full = Zawin(opis, 46);
                 _tt.SetToolTip(desc, full);
-                _tt.SetToolTip(DbPanel, full);
+                _tt.SetToolTip(karta, full);
                 _tt.SetToolTip(label, full);
             }
-            DbPanel.Controls.Add(desc);
+            karta.Controls.Add(desc);
 
             var btn = new Button {
-                Text = "Uruchom", Left = tx, Top = leachTop, Width = d(92), Height = tU, FlatStyle = FlatStyle.Flat,
+                Text = "Uruchom", Left = tx, Top = przyciskTop, Width = d(92), Height = tU, FlatStyle = FlatStyle.Flat,
                 ForeColor = System.Drawing.Color.White, BackColor = _m.Blue, Font = fU, Cursor = Cursors.Hand
             };
             btn.FlatAppearance.BorderSize = 0;
             btn.Click += (s, e) => Odpal(t.Command);
-            DbPanel.Controls.Add(btn);
+            karta.Controls.Add(btn);
 
-            var hint = new Label {
-                Left = xG, Top = dl, Width = curW, Height = curW, AutoSize = false,
+            var flaga = new Label {
+                Left = xG, Top = dl, Width = glif, Height = glif, AutoSize = false,
                 ForeColor = System.Drawing.Color.Transparent, BackColor = _m.Card, Cursor = Cursors.Hand,
                 Text = "", Tag = "flag"
             };
-            hint.Paint += MalujGlif;
-            hint.Click += (s, e) => ZglosUwagi(t.Command);
-            _tt.SetToolTip(hint, "Zgłoś uwagę do tego narzędzia");
-            DbPanel.Controls.Add(hint);
+            flaga.Paint += MalujGlif;
+            flaga.Click += (s, e) => ZglosUwagi(t.Command);
+            _tt.SetToolTip(flaga, "Zgłoś uwagę do tego narzędzia");
+            karta.Controls.Add(flaga);
 
             // Brought to front so the glyphs stay clickable above the title label and description
             // panel they may overlap.
             star.BringToFront();
-            hint.BringToFront();
+            flaga.BringToFront();
             // The tag "on" switches the border pen to the highlight colour on the next paint.
-            DbPanel.MouseEnter += (s, e) => { DbPanel.Tag = "on"; DbPanel.Invalidate(); };
-            DbPanel.MouseLeave += (s, e) => { DbPanel.Tag = null; DbPanel.Invalidate(); };
-            DbPanel.Tag = null;
+            karta.MouseEnter += (s, e) => { karta.Tag = "on"; karta.Invalidate(); };
+            karta.MouseLeave += (s, e) => { karta.Tag = null; karta.Invalidate(); };
+            karta.Tag = null;
             // fonty karty zwalniane razem z karta
-            DbPanel.Disposed += (s, e) => { opFont.Dispose(); fT.Dispose(); fU.Dispose(); };
-            return DbPanel;
+            karta.Disposed += (s, e) => { opFont.Dispose(); fT.Dispose(); fU.Dispose(); };
+            return karta;
         }
 
         // Usuń wszystkie narzędzia z ulubionych.
@@ -139,11 +139,11 @@ namespace MelmeLin
         // Brak ulubionych -> cichy zwrot bez dialogu.
         internal void UsunWszystkieUlubione()
         {
-            var favB = Reg.Favorites();
+            var ulub = Reg.Favorites();
             int n = 0;
             // Counts only favourites that still match a loaded tool, so stale entries alone do not
             // prompt the dialog.
-            foreach (var c in favB) if (_tools.Exists(t => t.Command == c)) n++;
+            foreach (var c in ulub) if (_tools.Exists(t => t.Command == c)) n++;
             if (n == 0) return;
             // The default button is No, so pressing Enter keeps the favourites.
             if (MessageBox.Show(this,
@@ -163,7 +163,7 @@ namespace MelmeLin
             if (!BudujWstazkeGSAI()) {
                 if (!_runtimeOK) {
                     Log.Wf("wstazka: runtime niedostepny -> fallback GSAI_SYNC");
-                        ZaplanujSyncWstazki();
+                    ZaplanujSyncWstazki();
                 } else {
                     Log.Wf("wstazka: rc chwilowo niedostepny, runtime juz dzialal -> pomijam (bez cuix-fallbacku)");
                 }
@@ -171,14 +171,14 @@ namespace MelmeLin
         }
         internal void TogglFav(string cmd, string nazwa, Label star)
         {
-            var favB = Reg.Favorites();
+            var ulub = Reg.Favorites();
             bool wFav;
-            if (favB.Contains(cmd)) { favB.Remove(cmd); wFav = false; }
-            else { favB.Add(cmd); wFav = true; }
+            if (ulub.Contains(cmd)) { ulub.Remove(cmd); wFav = false; }
+            else { ulub.Add(cmd); wFav = true; }
             // Drops favourites whose commands no longer exist among the loaded tools before
             // saving, so the stored list holds only known tools.
-            favB.RemoveAll(f => !_tools.Exists(t => t.Command == f));
-            Reg.SetFavorites(favB);
+            ulub.RemoveAll(f => !_tools.Exists(t => t.Command == f));
+            Reg.SetFavorites(ulub);
             Log.Wf("ulubione: przelaczono " + cmd + " -> " + wFav);
             // Updates every star for this command in place instead of rebuilding the cards.
             try { OdswiezGwiazdki(this, cmd, wFav); } catch { }
@@ -186,7 +186,7 @@ namespace MelmeLin
             if (!BudujWstazkeGSAI()) {
                 if (!_runtimeOK) {
                     Log.Wf("wstazka: runtime niedostepny -> fallback GSAI_SYNC");
-                        ZaplanujSyncWstazki();
+                    ZaplanujSyncWstazki();
                 } else {
                     Log.Wf("wstazka: rc chwilowo niedostepny, runtime juz dzialal -> pomijam toggle (bez cuix-fallbacku)");
                 }

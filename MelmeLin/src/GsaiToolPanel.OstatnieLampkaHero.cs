@@ -54,7 +54,6 @@ namespace MelmeLin
                     {
                         if (IsHandleCreated && !IsDisposed)
                         {
-                            List<string> p = pliki; bool[] e = ist;
                             BeginInvoke((Action)(() =>
                             {
                                 // The gate is released first, on every path, including the
@@ -67,7 +66,7 @@ namespace MelmeLin
                                 // _recentHost instead. The gate was released just above, so this
                                 // call is not refused.
                                 if (host != _recentHost) { OdswiezOstatnie(); return; }   // panel przebudowany -> dozyw ponownie
-                                ZastosujOstatnie(host, p, e);
+                                ZastosujOstatnie(host, pliki, ist);
                             }));
                             ok = true;
                         }
@@ -133,10 +132,7 @@ namespace MelmeLin
                     lbl.VisitedLinkColor = _m.Blue;
                     lbl.Cursor = istn ? Cursors.Hand : Cursors.Default;
                     _tt.SetToolTip(lbl, istn ? fp : fp + "  (plik nie istnieje)");
-                    // Each iteration gets its own copy of the path, so each link opens its own
-                    // file.
-                    string fpZachowaj = fp;
-                    if (istn) lbl.LinkClicked += (s, e) => OtworzRysunek(fpZachowaj);
+                    if (istn) lbl.LinkClicked += (s, e) => OtworzRysunek(fp);
                     else lbl.Enabled = false;
                     host.Controls.Add(lbl);
                     // A dot separator goes between entries only, never after the last one. Three
@@ -460,9 +456,9 @@ namespace MelmeLin
                 if (stan == null)
                 {
                     _updbar.Visible = false;
-                    // Height 1 collapses row 3 while keeping its RowStyle, so indexing [3] stays
+                    // Height 1 collapses row 3 while keeping its RowStyle, so indexing [R_UPD] stays
                     // valid for later calls.
-                    _tl.RowStyles[3].Height = 1f;
+                    _tl.RowStyles[R_UPD].Height = 1f;
                     return;
                 }
                 if (stan == "restart")
@@ -480,7 +476,7 @@ namespace MelmeLin
                         : "Dostępna aktualizacja — kliknij, aby pobrać (GSAI_UPDATE).";
                 }
                 _updbar.Visible = true;
-                _tl.RowStyles[3].Height = D(40);
+                _tl.RowStyles[R_UPD].Height = D(40);
             }
             catch (Exception ex) { Log.W("[BLAD] updatebar: " + ex.Message); }
         }

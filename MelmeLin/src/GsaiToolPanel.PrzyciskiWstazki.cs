@@ -19,15 +19,15 @@ namespace MelmeLin {
                 btn.ShowText = true;
                 btn.ShowImage = true;
                 try {
-                          var src = IkonaWpf(cmd);
-                          if (src != null) btn.LargeImage = src;
-                      } catch { }
-                      // Size is set by reflection and by name, so the step is skipped wherever the
-                      // property or a Large value is absent.
-                      try {
-                          var sp = btn.GetType().GetProperty("Size");
-                          if (sp != null) sp.SetValue(btn, Enum.Parse(sp.PropertyType, "Large"));
-                      } catch { }
+                    var src = IkonaWpf(cmd);
+                    if (src != null) btn.LargeImage = src;
+                } catch { }
+                // Size is set by reflection and by name, so the step is skipped wherever the
+                // property or a Large value is absent.
+                try {
+                    var sp = btn.GetType().GetProperty("Size");
+                    if (sp != null) sp.SetValue(btn, Enum.Parse(sp.PropertyType, "Large"));
+                } catch { }
                 try {
                     // Without a macro, the parameter is the command followed by a space, for
                     // example "LINE ".

@@ -269,9 +269,8 @@ namespace MelmeLin
             foreach (string cmd in Reg.Favorites())
             {
                 if (!_tools.Exists(t => t.Command == cmd)) continue;
-                string c2 = cmd;
                 LinkLabel l = new LinkLabel { Text = Skroc(NazwaNarz(cmd, cmd), 24), Left = D(10), Top = y, Width = w, Height = D(20), LinkColor = _m.Ink, ActiveLinkColor = _m.Blue };
-                l.LinkClicked += (s, e) => Odpal(c2);
+                l.LinkClicked += (s, e) => Odpal(cmd);
                 _tt.SetToolTip(l, NazwaNarz(cmd, cmd) + " (" + cmd + ")");
                 _rail.Controls.Add(l);
                 y += D(22);

@@ -21,17 +21,17 @@ namespace MelmeLin
         // Karta NASZA (Id ID_GSAITAB) budowana w kodzie i wstawiana za ostatnia widoczna karta.
         internal bool BudujWstazkeGSAI()
         {
-            bool po = false;   // czy aktywna karta to NASZA
+            bool naszaAktywna = false;   // czy aktywna karta to NASZA
             try
             {
                 RibbonPaletteSet ps = RibbonServices.RibbonPaletteSet;
                 if (ps == null) return false;
                 RibbonControl ctrl = ps.RibbonControl;
                 if (ctrl == null) return false;
-                RibbonTab atProbe = ctrl.ActiveTab;
+                RibbonTab aktywnaPrzed = ctrl.ActiveTab;
                 // Any active tab whose title contains "Powertools" counts as ours, so an active
                 // stale copy is replaced by the new tab.
-                if (atProbe != null && (GSAI_TAB_ID.Equals(atProbe.Id) || Zawiera(atProbe.Title, "Powertools"))) po = true;
+                if (aktywnaPrzed != null && (GSAI_TAB_ID.Equals(aktywnaPrzed.Id) || Zawiera(aktywnaPrzed.Title, "Powertools"))) naszaAktywna = true;
                 // Runs only on the first call in a session. The flag is set before anything else,
                 // so when the timer tick calls this method again it skips the unload and goes
                 // straight to rebuilding.
@@ -41,7 +41,7 @@ namespace MelmeLin
                     _cuixOdpiety = true;
                     // Keeps whether our tab was active before the unload. The delayed rebuild then
                     // re-selects it even if the unload has switched the active tab by then.
-                    _wrocNaNasza = po;
+                    _wrocNaNasza = naszaAktywna;
                     StraznikKart.ZapamietajZWstazki(ctrl);
                     try
                     {
@@ -77,14 +77,14 @@ namespace MelmeLin
                     }
                     catch { }
                 }
-                if (_wrocNaNasza) { po = true; }
+                if (_wrocNaNasza) { naszaAktywna = true; }
                 // usun wczesniejsze egzemplarze naszej karty
                 try
                 {
                     // The cap of 30 ends the loop if Remove leaves the tab in place and FindTab
                     // keeps returning it.
-                    RibbonTab old; int reba = 0;
-                    while ((old = ctrl.FindTab(GSAI_TAB_ID)) != null && reba++ < 30) ctrl.Tabs.Remove(old);
+                    RibbonTab old; int proby = 0;
+                    while ((old = ctrl.FindTab(GSAI_TAB_ID)) != null && proby++ < 30) ctrl.Tabs.Remove(old);
                 }
                 catch { }
                 RibbonTab gTab = new RibbonTab
@@ -115,7 +115,7 @@ namespace MelmeLin
                 int posNasza = -1, liczbaKart = 0; string jakOparta = "";
                 try
                 {
-                    foreach (object o in (System.Collections.IEnumerable)ctrl.Tabs)
+                    foreach (object o in ctrl.Tabs)
                     {
                         RibbonTab t = o as RibbonTab;
                         if (t != null && t.IsVisible && !Zawiera(t.Title, "Powertools") && !StraznikKart.Ukryta(t.Id))
@@ -130,21 +130,21 @@ namespace MelmeLin
                     }
                 }
                 catch { posNasza = -1; }
-                bool wstawionaNat = false;
+                bool wstawiona = false;
                 // -1 means no matching tab was found or enumeration failed. Both cases fall back
                 // to Add.
                 if (posNasza >= 0 && posNasza < liczbaKart)
                 {
-                    try { tabs.Insert(posNasza, gTab); wstawionaNat = true; } catch (Exception ei) { Log.Wf("wstazka-runtime: Insert: " + ei.Message); }
+                    try { tabs.Insert(posNasza, gTab); wstawiona = true; } catch (Exception ei) { Log.Wf("wstazka-runtime: Insert: " + ei.Message); }
                 }
-                if (!wstawionaNat) tabs.Add(gTab);
-                Log.Wf("wstazka-runtime: karta " + (wstawionaNat ? "wstawiona na pozycji " + posNasza + "/" + liczbaKart + " za [" + jakOparta + "]" : "na koncu (" + liczbaKart + " kart)"));
+                if (!wstawiona) tabs.Add(gTab);
+                Log.Wf("wstazka-runtime: karta " + (wstawiona ? "wstawiona na pozycji " + posNasza + "/" + liczbaKart + " za [" + jakOparta + "]" : "na koncu (" + liczbaKart + " kart)"));
                 try
                 {
                     // inne karty "Powertools" (zalegle kopie) zdejmujemy
-                    List<RibbonTab> reliktPart = new List<RibbonTab>();
+                    List<RibbonTab> relikty = new List<RibbonTab>();
                     string widoczne = "";   // pełna lista kart: [Id|Title|v|h]
-                    foreach (object o2 in (System.Collections.IEnumerable)ctrl.Tabs)
+                    foreach (object o2 in ctrl.Tabs)
                     {
                         RibbonTab t = o2 as RibbonTab;
                         if (t == null) continue;
@@ -152,18 +152,18 @@ namespace MelmeLin
                         // ReferenceEquals keeps the tab just built. Every other tab with
                         // "Powertools" in its title is treated as a stale copy.
                         if (!object.ReferenceEquals(t, gTab) && Zawiera(t.Title, "Powertools"))
-                            reliktPart.Add(t);
+                            relikty.Add(t);
                     }
                     Log.Wf("wstazka-runtime: karty" + widoczne);
-                    foreach (RibbonTab rel in reliktPart)
+                    foreach (RibbonTab rel in relikty)
                     {
                         string relId = rel.Id;
                         // gdy Remove nie zdejmie karty - schowaj ja
-                        try { dynamic tabs2 = ctrl.Tabs; tabs2.Remove(rel); } catch (Exception erem) { Log.Wf("wstazka-runtime: Remove " + relId + ": " + erem.Message); }
+                        try { tabs.Remove(rel); } catch (Exception erem) { Log.Wf("wstazka-runtime: Remove " + relId + ": " + erem.Message); }
                         // Membership is checked again after Remove. A copy that is still present
                         // is hidden rather than left visible.
                         bool stillThere = false;
-                        foreach (object oRel in (System.Collections.IEnumerable)ctrl.Tabs) { if (object.ReferenceEquals(oRel, rel)) { stillThere = true; break; } }
+                        foreach (object oRel in ctrl.Tabs) { if (object.ReferenceEquals(oRel, rel)) { stillThere = true; break; } }
                         if (stillThere) { try { rel.IsVisible = false; } catch { } }
                         Log.Wf("wstazka-runtime: zdjeta druga karta Id=" + relId + (stillThere ? " (schowana)" : " (usunieta)"));
                     }
@@ -174,9 +174,9 @@ namespace MelmeLin
                 {
                     // If no tab was active before, the first visible tab that is not ours is
                     // selected.
-                    if (po) { ctrl.ActiveTab = gTab; }
-                    else if (atProbe != null) { ctrl.ActiveTab = atProbe; }
-                    else { foreach (object o in (System.Collections.IEnumerable)ctrl.Tabs) { RibbonTab t = o as RibbonTab; if (t != null && t.IsVisible && !GSAI_TAB_ID.Equals(t.Id)) { ctrl.ActiveTab = t; break; } } }
+                    if (naszaAktywna) { ctrl.ActiveTab = gTab; }
+                    else if (aktywnaPrzed != null) { ctrl.ActiveTab = aktywnaPrzed; }
+                    else { foreach (object o in ctrl.Tabs) { RibbonTab t = o as RibbonTab; if (t != null && t.IsVisible && !GSAI_TAB_ID.Equals(t.Id)) { ctrl.ActiveTab = t; break; } } }
                 }
                 catch { }
                 // Set only when the whole build reached this point. Failures go to the outer catch

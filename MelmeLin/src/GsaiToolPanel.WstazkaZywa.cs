@@ -17,7 +17,7 @@ namespace MelmeLin
         // ===================== helpery =============
 
         /// <summary>
-        /// Zywy zapis wstazki Powertools GSAI (L2 fallback).
+        /// Zywy zapis wstazki Powertools GSAI (fallback).
         /// Szuka zakladki i panelu GSAI i loguje diagnostyke ich struktury.
         /// Zawsze zwraca false (uzyj fallbacku).
         /// </summary>
@@ -41,7 +41,7 @@ namespace MelmeLin
                         // Fallback when FindTab throws or returns null: accept either an exact Id
                         // match or any tab whose Title contains "Powertools", case-insensitive,
                         // and take the first such tab in Tabs order.
-                        foreach (var t in (System.Collections.IEnumerable)rc.Tabs)
+                        foreach (var t in rc.Tabs)
                         {
                             if (t is RibbonTab rt)
                             {
@@ -63,7 +63,7 @@ namespace MelmeLin
                     return false;
                 }
 
-                // Panels przez refleksje; matchuj panel po SourceId == MELMELIN_ID,
+                // Panels przez refleksje; matchuj panel po SourceId == GSAI_PANEL_ID,
                 // w razie braku bierz pierwszy panel.
                 RibbonPanel pnl = null;
                 try
@@ -85,7 +85,7 @@ namespace MelmeLin
                                     // Every SourceId is logged, even after a fallback panel is
                                     // chosen, so the log shows all candidates up to the match.
                                     Log.Wf("wstazka-zywa: panel SourceId=" + uid);
-                                    if (MELMELIN_ID.Equals(uid))
+                                    if (GSAI_PANEL_ID.Equals(uid))
                                     {
                                         pnl = p;
                                         break;
@@ -105,7 +105,7 @@ namespace MelmeLin
                 }
                 if (pnl == null)
                 {
-                    try { pnl = rc.FindPanel(MELMELIN_ID, false); } catch { }
+                    try { pnl = rc.FindPanel(GSAI_PANEL_ID, false); } catch { }
                 }
                 // A panel without a Source has nothing to inspect, so it is treated the same as a
                 // missing panel.

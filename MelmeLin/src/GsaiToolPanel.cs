@@ -58,7 +58,7 @@ namespace MelmeLin
         DateTime _updTloOd = DateTime.MinValue;
 
         const string GSAI_TAB_ID = "ID_GSAITAB";
-        const string MELMELIN_ID = "RBP_GSAI";
+        const string GSAI_PANEL_ID = "RBP_GSAI";
         const string BASE_STABLE = "https://aktualizacje.example/";
         const string BASE_TEST = "https://aktualizacje.example/test/";
         const string UWAGI_URL = "https://aktualizacje.example/changelog/uwagi.php";
@@ -243,7 +243,7 @@ namespace MelmeLin
 
         int D(int v)
         {
-            return (int)Math.Round((double)(v * _sc));
+            return (int)Math.Round(v * _sc);
         }
     }
 }

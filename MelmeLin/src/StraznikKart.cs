@@ -302,7 +302,7 @@ namespace MelmeLin
                 RibbonPaletteSet ps = RibbonServices.RibbonPaletteSet;
                 // Without a ribbon nothing is done; later deadlines still try again.
                 if (ps == null) return;           // wstazki nie ma
-                RibbonControl rc = ps.RibbonControl as RibbonControl;
+                RibbonControl rc = ps.RibbonControl;
                 if (rc == null) return;
 
                 string przywrocone = "";
